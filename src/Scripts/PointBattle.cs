@@ -1421,7 +1421,7 @@ namespace ChainmailAndLead
 
         void StepFlank(float dt)
         {
-            if (flank.Current == FlankPlan.Phase.Idle) return;
+            if (flank.Current == FlankPlan.Phase.None) return;
             if (flankFresh)
             {
                 flankFresh = false;
@@ -1583,7 +1583,7 @@ namespace ChainmailAndLead
             for (int i = 0; i < vikingUnits.Length; i++)
                 if (vikingUnits[i].ClearRout()) MoveBanner(i, false);
             for (int i = 0; i < englishUnits.Count; i++) englishUnits[i].ClearRout();
-            if (flank.Current != FlankPlan.Phase.Idle) EndFlank();
+            if (flank.Current != FlankPlan.Phase.None) EndFlank();
             if (relief != null && relief.Active)
             {
                 relief.Reset();
@@ -1773,7 +1773,7 @@ namespace ChainmailAndLead
         void StepScatter()
         {
             int budget = scatterPerFrame;
-            bool flanking = flank.Current != FlankPlan.Phase.Idle;
+            bool flanking = flank.Current != FlankPlan.Phase.None;
 
             if (scatterViking > vikings.Count) scatterViking = vikings.Count;
             while (budget > 0 && scatterViking > 0)
@@ -1863,7 +1863,7 @@ namespace ChainmailAndLead
 
             if (villageHunt || village.AllThatIsLeft(army.Left))
             {
-                ReleaseVillage(flank.Current != FlankPlan.Phase.Idle);
+                ReleaseVillage(flank.Current != FlankPlan.Phase.None);
                 return;
             }
             if (!villageOn || !pools.Ready) return;

@@ -188,6 +188,7 @@ namespace ChainmailAndLead
 
                     if (owner != null)
                     {
+                        owner.ShieldTookBullet();
                         ShieldHit?.Invoke(owner, outcome);
                     }
 
@@ -333,7 +334,7 @@ namespace ChainmailAndLead
 
             if (headshot)
             {
-                confirm |= helmet ? HitConfirm.Head | HitConfirm.HeadGear : HitConfirm.Head;
+                confirm |= helmet ? HitConfirm.Headshot | HitConfirm.Helmet : HitConfirm.Headshot;
             }
 
             if (armoured)

@@ -1,0 +1,31 @@
+// Stand-in for UnityEngine.Time: the clock that PlayerLoop.Step advances.
+using System.Diagnostics;
+
+namespace UnityEngine
+{
+    public static class Time
+    {
+        private static readonly Stopwatch clock = Stopwatch.StartNew();
+
+        public static float deltaTime { get; private set; }
+        public static float unscaledDeltaTime { get; private set; }
+        public static float time { get; private set; }
+        public static float unscaledTime { get; private set; }
+        public static float timeSinceLevelLoad { get; internal set; }
+        public static int frameCount { get; private set; }
+        public static float timeScale { get; set; } = 1f;
+        public static float maximumDeltaTime { get; set; } = 1f / 3f;
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
+
+        internal static void Advance(float unscaled)
+        {
+            unscaledDeltaTime = unscaled;
+            unscaledTime += unscaled;
+            deltaTime = System.Math.Min(unscaled, maximumDeltaTime) * timeScale;
+            time += deltaTime;
+            timeSinceLevelLoad += deltaTime;
+            frameCount++;
+        }
+    }
+}
