@@ -87,15 +87,18 @@ namespace ChainmailAndLead.Host
             Set(sceneQuality, "gameCamera", Camera);
             Set(sceneQuality, "terrain", Terrain);
 
-            GameObject relief = scene.Root("Relief Marker", Vector3.zero);
-            var marker = relief.AddComponent<ReliefMarker>();
-            Set(marker, "battle", Battle);
-            Set(marker, "ringMaterial", library.ReliefRing);
+            if (Battle != null)
+            {
+                GameObject relief = scene.Root("Relief Marker", Vector3.zero);
+                var marker = relief.AddComponent<ReliefMarker>();
+                Set(marker, "battle", Battle);
+                Set(marker, "ringMaterial", library.ReliefRing);
 
-            GameObject dust = scene.Root("Battle Dust", Vector3.zero);
-            var battleDust = dust.AddComponent<BattleDust>();
-            Set(battleDust, "battle", Battle);
-            Set(battleDust, "puffs", Child(dust.transform, "Puffs", Vector3.zero).AddComponent<ParticleSystem>());
+                GameObject dust = scene.Root("Battle Dust", Vector3.zero);
+                var battleDust = dust.AddComponent<BattleDust>();
+                Set(battleDust, "battle", Battle);
+                Set(battleDust, "puffs", Child(dust.transform, "Puffs", Vector3.zero).AddComponent<ParticleSystem>());
+            }
 
             GameObject far = Crowd("Far Crowd", library.FarCrowds);
             GameObject near = Crowd("Near Crowd", library.NearCrowds);

@@ -93,6 +93,9 @@ namespace ChainmailAndLead.Host
         {
             if (words.Length != 4 && words.Length != 5) throw new CommandException("hold Map/Action x [y] S");
             InputAction action = Action(words[1]);
+            bool vector = action.expectedControlType == "Vector2";
+            if (vector != (words.Length == 5))
+                throw new CommandException(words[1] + (vector ? " takes x y S" : " takes one value and S"));
             float seconds = Number(words[words.Length - 1]);
             object value = words.Length == 5
                 ? (object)new Vector2(Number(words[2]), Number(words[3]))
@@ -257,7 +260,7 @@ namespace ChainmailAndLead.Host
             text.AppendFormat(CultureInfo.InvariantCulture, "near: player at ({0:0.0}, {1:0.0}, {2:0.0}) facing {3:0}°  HP {4:0}/{5:0}\n",
                 at.x, at.y, at.z, Mathf.Atan2(look.x, look.z) * Mathf.Rad2Deg, own.Current, own.Max);
 
-            var things = new List<KeyValuePair<float, string>>();
+            var things = new List<Thing>();
             foreach (Enemy enemy in PlayerLoop.All<Enemy>())
                 Add(things, at, look, reach, enemy.transform, Described(enemy.Health, enemy.Routing ? "routing" : enemy.Withdrawing ? "withdrawing" : null));
             foreach (Ally ally in PlayerLoop.All<Ally>())
@@ -270,16 +273,25 @@ namespace ChainmailAndLead.Host
                 if (name == "Gate") Add(things, at, look, reach, t, "gate of " + t.parent.name);
                 else if (name.StartsWith("Point ") && name.Length > 6 && char.IsDigit(name[6])) Add(things, at, look, reach * 3f, t, "battle point");
             }
-            things.Sort((a, b) => a.Key.CompareTo(b.Key));
-            int shown = 0;
-            foreach (KeyValuePair<float, string> thing in things)
+            // The nearest one by one, the rest counted by name.
+            things.Sort((a, b) => a.Distance.CompareTo(b.Distance));
+            var more = new SortedDictionary<string, int>();
+            for (int i = 0; i < things.Count; i++)
             {
-                if (++shown > 25)
+                if (i < 15)
                 {
-                    text.Append("  ... and ").Append(things.Count - 25).Append(" more\n");
-                    break;
+                    text.Append(things[i].Line).Append('\n');
+                    continue;
                 }
-                text.Append(thing.Value).Append('\n');
+                string name = things[i].Name;
+                more.TryGetValue(name, out int count);
+                more[name] = count + 1;
+            }
+            if (more.Count > 0)
+            {
+                var counted = new List<string>();
+                foreach (KeyValuePair<string, int> kind in more) counted.Add(kind.Key + " x" + kind.Value);
+                text.Append("  further: ").Append(string.Join(", ", counted)).Append('\n');
             }
             return text.ToString();
         }
@@ -290,7 +302,7 @@ namespace ChainmailAndLead.Host
             return state != null ? hp + ", " + state : hp;
         }
 
-        static void Add(List<KeyValuePair<float, string>> things, Vector3 at, Vector3 look, float reach, Transform t, string what)
+        static void Add(List<Thing> things, Vector3 at, Vector3 look, float reach, Transform t, string what)
         {
             Vector3 way = t.position - at;
             way.y = 0f;
@@ -300,8 +312,19 @@ namespace ChainmailAndLead.Host
             float bearing = look.sqrMagnitude > 0f && distance > 0.01f ? Vector3.SignedAngle(look, way, Vector3.up) : 0f;
             string side = Mathf.Abs(bearing) < 5f ? "ahead" : Mathf.Abs(bearing) > 175f ? "behind"
                 : string.Format(CultureInfo.InvariantCulture, "{0:0}° {1}", Mathf.Abs(bearing), bearing > 0f ? "right" : "left");
-            things.Add(new KeyValuePair<float, string>(distance, string.Format(CultureInfo.InvariantCulture,
-                "  {0,-26} {1,6:0.0} m  {2,-10}  {3}", t.gameObject.name.Replace("(Clone)", ""), distance, side, what)));
+            string name = t.gameObject.name.Replace("(Clone)", "");
+            things.Add(new Thing
+            {
+                Distance = distance,
+                Name = name,
+                Line = string.Format(CultureInfo.InvariantCulture, "  {0,-26} {1,6:0.0} m  {2,-10}  {3}", name, distance, side, what),
+            });
+        }
+
+        struct Thing
+        {
+            public float Distance;
+            public string Name, Line;
         }
     }
 }

@@ -400,7 +400,7 @@ namespace ChainmailAndLead.Host
             Battle.raidSize = 8;
             Battle.village = Village;
             Battle.raidHeavy = Huscarl;
-            Battle.englishCount = 30;
+            Battle.englishCount = 45;
             Battle.squadSize = 6;
             Battle.englishUnits = 3;
             Battle.waterLevel = StageScene.WaterLevel;

@@ -50,7 +50,8 @@ namespace ChainmailAndLead.Host
             stage.MakeDirector();
             stage.MakePlayer(PlayerStart, 0f);
             stage.MakeCamps();
-            stage.MakeBattle();
+            // The battle comes with its data: a library without it makes the camps-only stage.
+            if (library.Battle != null) stage.MakeBattle();
             stage.MakeGame();
             stage.MakeUi(true);
             stage.MakeSound();

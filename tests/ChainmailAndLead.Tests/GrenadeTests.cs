@@ -1,3 +1,4 @@
+using System.Reflection;
 using ChainmailAndLead;
 using UnityEngine;
 using Xunit;
@@ -22,6 +23,37 @@ namespace ChainmailAndLead.Tests
         {
             Hands.Action("Player/Throw").Press();
             Hands.Run(0.1f);
+        }
+
+        [Fact]
+        public void AGrenadeThrownAmongVikingsBurstsAfterItsFuseAndKillsTheNearOnes()
+        {
+            var game = Hands.Stage(out Enemy viking);
+            var grenades = Hands.Live<PlayerGrenades>();
+            var data = (GrenadeData)typeof(PlayerGrenades).GetField("data", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(grenades);
+            int held = grenades.Count;
+            bool burst = false;
+            var doomed = new System.Collections.Generic.List<Health>();
+            grenades.Exploded += (centre, radius) =>
+            {
+                burst = true;
+                foreach (var enemy in PlayerLoop.All<Enemy>())
+                {
+                    float blow = data.maxDamage * (1f - Vector3.Distance(enemy.transform.position, centre) / radius);
+                    if (!enemy.Health.IsDead && enemy.Health.Current < blow * 0.9f) doomed.Add(enemy.Health);
+                }
+            };
+
+            game.Run("aim " + Hands.Name(viking));
+            game.Run("press Player/Throw");
+            Assert.Equal(held - 1, grenades.Count);
+
+            game.Wait(data.fuseTime - 0.2f);
+            Assert.False(burst);
+            game.Wait(0.4f);
+            Assert.True(burst);
+            Assert.NotEmpty(doomed);
+            Assert.All(doomed, man => Assert.True(man.IsDead));
         }
 
         [Fact]

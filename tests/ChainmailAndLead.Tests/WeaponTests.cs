@@ -1,5 +1,7 @@
+using System.IO;
 using System.Reflection;
 using ChainmailAndLead;
+using ChainmailAndLead.Host;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -114,6 +116,43 @@ namespace ChainmailAndLead.Tests
             return man;
         }
 
+        // The stage as the host builds it, the player set down 12 m before the nearest Viking with
+        // no shield, facing him; the Viking's name is what the host's aim command takes.
+        public static Game Stage(out Enemy viking)
+        {
+            var game = new Game(TextWriter.Null);
+            game.Boot(Path.Combine(Path.GetTempPath(), System.Guid.NewGuid() + ".json"));
+            game.Load(StageScene.Name);
+            game.Wait(0.5f);
+
+            var player = Hands.Live<PlayerWeapon>().transform;
+            viking = null;
+            foreach (var enemy in PlayerLoop.All<Enemy>())
+                if (!enemy.Health.IsDead && enemy.GetComponentInChildren<BulletBlocker>() == null
+                    && (viking == null || (enemy.transform.position - player.position).sqrMagnitude < (viking.transform.position - player.position).sqrMagnitude))
+                    viking = enemy;
+
+            Vector3 away = player.position - viking.transform.position;
+            away.y = 0f;
+            var body = player.GetComponent<CharacterController>();
+            body.enabled = false;
+            player.SetPositionAndRotation(viking.transform.position + away.normalized * 12f + Vector3.up * 0.2f,
+                Quaternion.LookRotation(-away, Vector3.up));
+            body.enabled = true;
+            // Past harm, so that the Vikings' blows leave him standing through the test.
+            player.GetComponent<Health>().Revive(600f);
+            game.Wait(0.2f);
+            return game;
+        }
+
+        public static T Live<T>() where T : Component
+        {
+            foreach (var thing in PlayerLoop.All<T>()) return thing;
+            return null;
+        }
+
+        public static string Name(Component thing) => thing.gameObject.name.Replace("(Clone)", "").Trim();
+
         public static void Run(float seconds)
         {
             for (float t = 0f; t < seconds - 1e-4f; t += Frame) PlayerLoop.Step(Frame);
@@ -122,6 +161,37 @@ namespace ChainmailAndLead.Tests
 
     public class WeaponTests
     {
+        [Fact]
+        public void AimedShotsKillAVikingByTheHeadAndTheMagazineRunsDownAndReloads()
+        {
+            var game = Hands.Stage(out Enemy viking);
+            var weapon = Hands.Live<PlayerWeapon>();
+            HitConfirm heard = HitConfirm.None;
+            weapon.Hit += confirm => heard |= confirm;
+
+            // Down the sights, a shot at a time, each at the head of the nearest of his kind.
+            Hands.Action("Player/Aim").SetValue(1f);
+            game.Wait(0.3f);
+            for (int shot = 0; shot < 12 && weapon.HeadshotKills == 0; shot++)
+            {
+                game.Run("aim " + Hands.Name(viking) + " head");
+                game.Run("press Player/Attack");
+                game.Wait(0.3f);
+            }
+            Hands.Action("Player/Aim").SetValue(0f);
+            Assert.Equal(1, weapon.HeadshotKills);
+            Assert.Equal(HitConfirm.Kill | HitConfirm.Headshot, heard & (HitConfirm.Kill | HitConfirm.Headshot));
+
+            Hands.Action("Player/Attack").SetValue(1f);
+            for (int frame = 0; frame < 600 && !weapon.IsReloading; frame++) game.Step();
+            Hands.Action("Player/Attack").SetValue(0f);
+            Assert.True(weapon.IsReloading);
+            Assert.Equal(0, weapon.Ammo);
+            game.Wait(weapon.Current.reloadTime + 0.1f);
+            Assert.False(weapon.IsReloading);
+            Assert.Equal(weapon.Current.magazineSize, weapon.Ammo);
+        }
+
         [Fact]
         public void HeldTriggerFiresAtTheFireRateAndASemiAutomaticOncePerPress()
         {

@@ -162,8 +162,10 @@ namespace ChainmailAndLead
             playerCamera.SetZoom(aiming ? (data.scopeZoom > 0f ? data.scopeZoom : data.adsZoom) : 1f);
 
             bool trigger = fireAction.IsPressed();
-            if (!data.automatic && fireAction.WasPressedThisFrame()) shotQueued = true;
-            bool wantsShot = data.automatic ? trigger : shotQueued;
+            // A press fires once even when let go before the gun is up; holding
+            // fires on only for an automatic.
+            if (fireAction.WasPressedThisFrame()) shotQueued = true;
+            bool wantsShot = shotQueued || (data.automatic && trigger);
 
             // A gun loaded a round at a time stops loading to fire what it holds.
             if (wantsShot && reloading && data.reloadsPerRound && Ammo > 0) StopReload();
@@ -173,7 +175,7 @@ namespace ChainmailAndLead
             if (aiming || wantsShot) sinceUse = 0f;
             else sinceUse += dt;
 
-            if (aiming || (wantsShot && !reloading))
+            if (aiming || wantsShot)
             {
                 float raise = aiming && wantsShot ? Mathf.Min(data.readyTime, data.readyFireTime)
                     : aiming ? data.readyTime : data.readyFireTime;
