@@ -1,6 +1,6 @@
 // Stand-in for Unity's animation (UnityEngine.Animator and its types): keeps parameters by name hash, the
 // state each layer plays (Play, CrossFadeInFixedTime and the transition between), layer weights and the
-// humanoid bones found by name. Plays no clips: no pose, no root motion, no curves.
+// humanoid bones found by name. Plays no clips: the bones are held at their first pose; no root motion, no curves.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -196,7 +196,27 @@ namespace UnityEngine
             }
         }
 
-        private void Update() => Update(updateMode == AnimatorUpdateMode.UnscaledTime ? Time.unscaledDeltaTime : Time.deltaTime);
+        private void Update()
+        {
+            Pose();
+            Update(updateMode == AnimatorUpdateMode.UnscaledTime ? Time.unscaledDeltaTime : Time.deltaTime);
+        }
+
+        // The clip's pose, written each frame before the LateUpdates as a playing clip writes it: the
+        // humanoid bones back at the local rotations they had when first animated.
+        private List<KeyValuePair<Transform, Quaternion>> pose;
+
+        private void Pose()
+        {
+            if (pose == null)
+            {
+                pose = new List<KeyValuePair<Transform, Quaternion>>();
+                foreach (var bone in transform.GetComponentsInChildren<Transform>(true))
+                    if (bone != transform && System.Enum.IsDefined(typeof(HumanBodyBones), bone.name))
+                        pose.Add(new KeyValuePair<Transform, Quaternion>(bone, bone.localRotation));
+            }
+            foreach (var bone in pose) bone.Key.localRotation = bone.Value;
+        }
 
         // Parameters back to their defaults and the base layer in its default state.
         private void Rebind()

@@ -1,12 +1,9 @@
 // Stand-in for UnityEngine.Time: the clock that PlayerLoop.Step advances.
-using System.Diagnostics;
 
 namespace UnityEngine
 {
     public static class Time
     {
-        private static readonly Stopwatch clock = Stopwatch.StartNew();
-
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float time { get; private set; }
@@ -16,7 +13,6 @@ namespace UnityEngine
         public static float timeScale { get; set; } = 1f;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
 
         internal static void Advance(float unscaled)
         {

@@ -4,20 +4,20 @@ using ChainmailAndLead;
 using ChainmailAndLead.Host;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace ChainmailAndLead.Tests
 {
+    // The point battle as the stage holds it, one job a test: each boots the stage with the battle's
+    // values set for the case (short timers, few English), then puts the player, the men and the
+    // units' morale where the case needs them, and reads the battle, its units and the HUD.
     public class BattleTests
     {
-        readonly ITestOutputHelper log;
-        public BattleTests(ITestOutputHelper log) { this.log = log; }
-
         static Game Stage(Action<Library> setup = null)
         {
             PlayerLoop.DestroyAll();
             var game = new Game(new StringWriter());
             game.Boot(Path.Combine(Path.GetTempPath(), "battle-test-" + Guid.NewGuid().ToString("N") + ".json"));
+            UnityEngine.Random.InitState(1066); // the same run each time
             setup?.Invoke(game.Assets);
             game.Load(StageScene.Name);
             return game;
@@ -113,29 +113,326 @@ namespace ChainmailAndLead.Tests
             return null;
         }
 
+        static bool Playing(string clip)
+        {
+            foreach (AudioSource source in PlayerLoop.All<AudioSource>())
+                if (source.isPlaying && source.clip != null && source.clip.name.StartsWith(clip)) return true;
+            return false;
+        }
+
+        static Game FlankStage(float campSeconds) => Stage(a =>
+        {
+            a.Battle.raidSize = 0;
+            a.Battle.englishCount = 15;
+            a.Battle.autoClashAfter = 0.5f;
+            a.VikingGeneral.thinkMin = a.VikingGeneral.thinkMax = 1f;
+            a.VikingGeneral.flankEarliest = a.VikingGeneral.flankAfter = 0f;
+            a.VikingGeneral.campSeconds = campSeconds;
+            a.VikingGeneral.warnSeconds = 3f;
+            a.VikingGeneral.marchTimeout = 2f;
+        });
+
         [Fact]
         public void TheVikingFlank()
         {
-            Game game = Stage(a =>
+            // One end of the English line the weaker: the flank goes round that side.
+            Game game = FlankStage(600f);
+            PointBattle battle = Battle();
+            int shouts = 0;
+            battle.FlankShouted += at => shouts++;
+            Assert.True(StepUntil(game, () => battle.Clashing, 3f));
+            BattleUnit first = battle.EnglishUnitsOf[0], last = battle.EnglishUnitsOf[battle.EnglishUnitsOf.Count - 1];
+            last.Morale = 0.3f;
+            // The weaker end: the fewer men, times their heart.
+            BattleUnit weak = first.Strength * first.Morale <= last.Strength * last.Morale ? first : last;
+            Assert.True(StepUntil(game, () => battle.FlankPhase == FlankPlan.Phase.Warning, 2f));
+            Assert.True(Playing("war horn"));
+            Assert.False(battle.FlankOnPlayer);
+            float side = 0f;
+            foreach (Ally man in battle.EnglishInScene)
+                if (battle.EnglishUnitsOf[battle.EnglishUnitsOf.UnitOf(man.SlotLateral)] == weak) side += man.transform.position.x - battle.PointAt(0).x;
+            Assert.Equal(Math.Sign(side), Math.Sign(battle.FlankWaypoint.x - battle.PointAt(0).x));
+
+            Assert.True(StepUntil(game, () => battle.FlankLeftAt > 0f, 4f));
+            Assert.Equal(1, shouts);
+            Assert.True(StepUntil(game, () => battle.FlankStruckAt > 0f, 4f));
+
+            // The player hanging back unhurt: the flank comes for him.
+            game = FlankStage(0f);
+            battle = Battle();
+            Assert.True(StepUntil(game, () => battle.FlankPhase == FlankPlan.Phase.Warning, 5f));
+            Assert.True(battle.FlankOnPlayer);
+            int unit = battle.FlankUnit;
+            Assert.True(StepUntil(game, () => battle.FlankStruckAt > 0f, 7f));
+            for (int i = 0; i < battle.InScene.Count; i++)
+                if (battle.CompanyOf(i) == unit) Assert.False(battle.InScene[i].HoldsPost);
+        }
+
+        static Game ClashStage(Action<Library> more = null) => Stage(a =>
+        {
+            a.Battle.raidSize = 0;
+            a.Battle.englishCount = 15;
+            a.Battle.autoClashAfter = 0.5f;
+            more?.Invoke(a);
+        });
+
+        [Fact]
+        public void TheBrawl()
+        {
+            Game game = ClashStage(a => { a.Battle.meleeAfter = 1f; a.Battle.points[0].companies[1].leaderAhead = 0f; });
+            PointBattle battle = Battle();
+            Assert.True(StepUntil(game, () => battle.Clashing, 3f));
+            Assert.False(battle.WayBlocked);
+            var posts = new System.Collections.Generic.Dictionary<Enemy, Vector3>();
+            foreach (Enemy man in battle.InScene) posts[man] = man.Post;
+            game.Wait(0.9f);
+            Assert.DoesNotContain(battle.EnglishInScene, man => man.InMelee);
+            game.Wait(0.3f);
+            Assert.All(battle.EnglishInScene, man => Assert.True(man.InMelee));
+            int moved = 0;
+            foreach (Enemy man in battle.InScene)
+                if (Vector3.Distance(man.Post, posts[man]) > 3f) moved++;
+            Assert.True(moved > battle.InScene.Count / 2);
+        }
+
+        static readonly System.Reflection.FieldInfo allyTargeting = typeof(Ally).GetField("targeting", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+
+        [Fact]
+        public void TheBlockedWay()
+        {
+            Game game = ClashStage(a => a.Battle.meleeAfter = 1f);
+            PointBattle battle = Battle();
+            Assert.True(StepUntil(game, () => battle.Clashing, 3f));
+            Assert.True(battle.WayBlocked);
+            Enemy blocker = battle.Leader(1);
+            Vector3 front = battle.EnglishFront;
+            game.Wait(1.5f);
+            int sent = 0;
+            foreach (Ally man in battle.EnglishInScene)
+                if (((Targeting)allyTargeting.GetValue(man)).Hunts(blocker.Unit)) sent++;
+            Assert.Equal(battle.Data.atBlocker, sent);
+            Assert.DoesNotContain(battle.EnglishInScene, man => man.InMelee);
+            Assert.Equal(front, battle.EnglishFront);
+
+            Kill(blocker);
+            game.Step();
+            Assert.False(battle.WayBlocked);
+            Assert.NotEqual(front, battle.EnglishFront);
+            game.Wait(0.2f);
+            Assert.Contains(battle.EnglishInScene, man => man.InMelee);
+        }
+
+        [Fact]
+        public void LeadersAndBrokenPoints()
+        {
+            Game game = ClashStage(a => a.Battle.autoClashAfter = 0f);
+            PointBattle battle = Battle();
+            game.Step();
+            Enemy ivar = battle.Leader(0), bjorn = battle.Leader(1);
+
+            // A soldier's blow does nothing to a leader: he is left to the player.
+            bjorn.Unit.TakeSoldierBlow(1e6f);
+            Assert.Equal(bjorn.Health.Max, bjorn.Health.Current);
+            Assert.DoesNotContain("HUD/bossName", game.Screen());
+
+            // Hurt by the player, far off: the bar follows him.
+            bjorn.Health.TakeDamage(10f);
+            game.Wait(0.3f);
+            Assert.Contains("HUD/bossName: BJORN IRONSIDE", game.Screen());
+
+            Kill(bjorn);
+            game.Step();
+            Assert.Contains("HUD/newsLabel: BJORN IRONSIDE SLAIN", game.Screen());
+            Assert.False(battle.PointIsBroken(0));
+            ivar.Health.TakeDamage(10f);
+            game.Wait(0.3f);
+            Assert.Contains("HUD/bossName: IVAR THE BONELESS", game.Screen());
+
+            // The last leader down: the point is broken, and its men with it.
+            Kill(ivar);
+            game.Step();
+            Assert.True(battle.PointIsBroken(0));
+            Assert.Contains("HUD/newsLabel: THE FORD BROKEN", game.Screen());
+            Assert.DoesNotContain("HUD/bossName", game.Screen());
+            Assert.All(battle.InScene, man => Assert.True(man.Demoralized));
+        }
+
+        [Fact]
+        public void Relief()
+        {
+            Game game = ClashStage(a =>
             {
-                a.Battle.raidSize = 0;
-                a.Battle.englishCount = 15;
-                a.Battle.autoClashAfter = 0.5f;
-                a.VikingGeneral.thinkMin = a.VikingGeneral.thinkMax = 1f;
-                a.VikingGeneral.flankEarliest = a.VikingGeneral.flankAfter = 0f;
-                a.VikingGeneral.warnSeconds = 3f;
-                a.VikingGeneral.sideMargin = 5f;
+                a.Relief.earliest = a.Relief.markAt = a.Relief.cooldown = 0f;
+                a.Relief.helpKills = 3;
+                a.Relief.windowSeconds = 2f;
+                a.Relief.maxMarks = 2;
+            });
+            PointBattle battle = Battle();
+            Assert.True(StepUntil(game, () => battle.ReliefActive, 3f));
+            Assert.Contains("HUD/reliefLabel", game.Screen());
+            int target = battle.ReliefTarget, presser = battle.ReliefPresser;
+            float offset = battle.EnglishUnitsOf[target].Offset;
+
+            // The player kills the pressing company's men: the English are relieved and surge on.
+            for (int killed = 0; killed < 3; killed++)
+                for (int i = 0; i < battle.InScene.Count; i++)
+                    if (battle.CompanyOf(i) == presser && battle.InScene[i] != battle.Leader(presser)) { Kill(battle.InScene[i]); break; }
+            game.Step();
+            Assert.Equal(ReliefObjective.Phase.Helped, battle.ReliefPhase);
+            Assert.Contains("HUD/newsLabel: ENGLISH RELIEVED", game.Screen());
+            Assert.DoesNotContain("HUD/reliefLabel", game.Screen());
+            Assert.True(battle.EnglishUnitsOf[target].Offset > offset);
+
+            // Marked again and left alone: the relief is missed.
+            Assert.True(StepUntil(game, () => battle.ReliefActive, 2f));
+            Assert.True(StepUntil(game, () => battle.ReliefMissedAt > 0f, 3f));
+            Assert.False(battle.ReliefActive);
+        }
+
+        [Fact]
+        public void GroundTaken()
+        {
+            // The English past the wall with the Vikings wavering: they give the ground up.
+            Action<Library> ground = a =>
+            {
+                a.Morale.vikingsStand = false;
+                a.Morale.withdrawTimeout = 1f;
+                a.Relief.groundHold = 0.5f;
+                a.Relief.earliest = 600f;
+            };
+            Game game = ClashStage(ground);
+            PointBattle battle = Battle();
+            Assert.True(StepUntil(game, () => battle.Clashing, 3f));
+            battle.VikingUnit(0).Morale = battle.VikingUnit(1).Morale = 0.4f;
+            for (int i = 0; i < 3; i++)
+                battle.EnglishInScene[i].GetComponent<UnityEngine.AI.NavMeshAgent>().Warp(Ahead(battle, 0, -15f) + Vector3.right * (i * 2f));
+            Assert.True(StepUntil(game, () => battle.GroundTakenAt > 0f, 3f));
+            Assert.False(battle.GaveUpByFallback);
+            Assert.All(battle.InScene, man => Assert.True(man.Withdrawing));
+            Assert.True(StepUntil(game, () => battle.CurrentPoint == 1, 3f));
+            Assert.Contains("HUD/noticeLabel: The Ford CAPTURED", game.Screen());
+
+            // Nothing gained for long: the fallback breaks the weakest unit, and it goes.
+            game = ClashStage(a => { ground(a); a.Relief.fallbackSeconds = 1f; });
+            battle = Battle();
+            Assert.True(StepUntil(game, () => battle.Clashing, 3f));
+            // The boss's company (1) is kept even when it is the weaker.
+            battle.VikingUnit(1).Morale = 0.9f;
+            Assert.True(StepUntil(game, () => battle.GaveUpByFallback, 3f));
+            Assert.Equal(0f, battle.VikingUnit(0).Morale);
+            Assert.True(StepUntil(game, () => battle.VikingUnit(0).Routed, 1.5f));
+            Assert.False(battle.VikingUnit(1).Routed);
+            Assert.True(StepUntil(game, () => battle.Withdrawing > 0, 2f));
+        }
+
+        [Fact]
+        public void TheFrontFalters()
+        {
+            Game game = ClashStage(a => a.Relief.earliest = 600f);
+            PointBattle battle = Battle();
+            Assert.True(StepUntil(game, () => battle.Clashing, 3f));
+            for (int killed = 0; killed < battle.Data.relief.volleyKills; killed++)
+                for (int i = 0; i < battle.InScene.Count; i++)
+                    if (battle.CompanyOf(i) == 0 && battle.InScene[i] != battle.Leader(0)) { Kill(battle.InScene[i]); break; }
+            Assert.Equal(0, battle.FalterCompany);
+            Assert.True(battle.VikingUnit(0).InDisorder && battle.VikingUnit(1).InDisorder);
+            game.Wait(1.1f);
+            Assert.Equal(UnitOrder.Hold, battle.VikingUnit(0).Order);
+            Assert.True(battle.VikingUnit(1).Commanded);
+        }
+
+        [Fact]
+        public void HillThrowers()
+        {
+            Game game = ClashStage(a =>
+            {
+                a.HillThrowers.marchTimeout = 1f;
+                a.HillThrowers.firstVolleyDelay = 0.2f;
+                a.HillThrowers.volleyGap = 1f;
+                a.HillThrowers.windUp = 0.5f;
             });
             PointBattle battle = Battle();
             Assert.True(StepUntil(game, () => battle.Clashing, 3f));
-            int last = battle.EnglishUnitsOf.Count - 1;
-            battle.EnglishUnitsOf[last].Morale = 0.3f;
-            for (int s = 0; s < 30; s++)
+            game.Step();
+            HillThrowers squad = battle.Throwers;
+            Vector3 hill = squad.Hill;
+            Assert.All(squad.Men, man => Assert.True(Vector3.Distance(man.Post, hill) < 8f));
+
+            // The player out of reach: the volley is warned, and lobbed at the rearmost Englishman.
+            Assert.True(StepUntil(game, () => battle.VolleyWarnedAt > 0f, 3f));
+            Assert.True(Playing("battle cry"));
+            Assert.False(squad.AtPlayer);
+            Assert.True(StepUntil(game, () => squad.AxesThrown > 0, 2f));
+
+            // The player in sight of the hill: the next volley is his.
+            Teleport(hill + new Vector3(-25f, 0f, -10f));
+            float warned = battle.VolleyWarnedAt;
+            Assert.True(StepUntil(game, () => battle.VolleyWarnedAt > warned, 3f));
+            Assert.True(squad.AtPlayer);
+        }
+
+        [Fact]
+        public void Raids()
+        {
+            Game game = Stage(a =>
             {
-                game.Wait(0.5f);
-                log.WriteLine(string.Format("t={0:0.0} ph={1} unit={2} wp={3} onP={4} horn={5} left={6} struck={7}", Time.time, battle.FlankPhase, battle.FlankUnit, battle.FlankWaypoint, battle.FlankOnPlayer, battle.FlankHornAt, battle.FlankLeftAt, battle.FlankStruckAt));
-                if (battle.FlankStruckAt > 0) break;
-            }
+                a.Battle.englishCount = 15;
+                a.Battle.autoClashAfter = 0.5f;
+                a.Battle.raidFirstAfter = 0f;
+                a.Battle.raidEvery = 0.5f;
+                a.RaidThrow.share = 1f;
+                a.RaidThrow.aimError = 1.2f;
+            });
+            PointBattle battle = Battle();
+            int heavies = 0, struck = 0, passed = 0;
+            battle.HeavyCame += at => heavies++;
+            battle.PlayerStruck += at => struck++;
+            battle.ThrowPassed += at => passed++;
+            Teleport(Ahead(battle, 1, -45f));
+            Assert.True(StepUntil(game, () => battle.Clashing, 3f));
+            // Waves land while the lines clash, each with a heavy.
+            Assert.True(StepUntil(game, () => battle.RaidSent >= 16 && heavies >= 2, 2f));
+            Assert.Contains(battle.InScene, man => man.Data == battle.Data.raidHeavy);
+
+            // The player comes within a throw of them: their axes hit him, and fly past him.
+            Teleport(Ahead(battle, 1, -28f));
+            Assert.True(StepUntil(game, () => struck > 0 && passed > 0, 8f));
+            Assert.Equal(battle.Raiders.Hits, struck);
+            Assert.True(battle.PlayerDamage > 0f);
+        }
+
+        static int VillageEnglish(PointBattle battle)
+        {
+            int count = 0;
+            foreach (Ally man in PlayerLoop.All<Ally>())
+                if (!man.GetComponent<Health>().IsDead && !((System.Collections.Generic.ICollection<Ally>)battle.EnglishInScene).Contains(man)) count++;
+            return count;
+        }
+
+        [Fact]
+        public void TheVillage()
+        {
+            Game game = Stage(a => { a.Battle.englishCount = 15; a.Battle.autoClashAfter = 0.5f; a.Battle.raidFirstAfter = 600f; });
+            PointBattle battle = Battle();
+            // Beside the village, looking north: its gates are out of sight.
+            Teleport(new Vector3(200f, 0f, 130f));
+            Assert.True(StepUntil(game, () => battle.Clashing, 3f));
+            // The garrison comes out at the gates, then the looters, who hold the village.
+            Assert.True(StepUntil(game, () => VillageEnglish(battle) >= battle.Data.village.garrisonMin, 3f));
+            Assert.True(StepUntil(game, () => Looters(battle).Count > 0, 4f));
+            Assert.All(Looters(battle), man => Assert.True(man.HoldsPost && man.Demoralized));
+
+            // The player walks in: the hunt is on.
+            Teleport(StageScene.VillageAt);
+            game.Wait(0.6f);
+            Assert.All(Looters(battle), man => Assert.False(man.HoldsPost));
+        }
+
+        static System.Collections.Generic.List<Enemy> Looters(PointBattle battle)
+        {
+            var looters = new System.Collections.Generic.List<Enemy>();
+            foreach (Enemy man in battle.InScene) if (man.Unit.Village) looters.Add(man);
+            return looters;
         }
 
         [Fact]
@@ -154,7 +451,6 @@ namespace ChainmailAndLead.Tests
             Assert.True(battle.LastStand);
             KillDownTo(game, battle, 0);
             Assert.Equal(1, battle.CurrentPoint);
-            log.WriteLine(game.Screen());
             Assert.Contains("HUD/noticeLabel: The Ford CAPTURED", game.Screen());
             Assert.True(battle.Holding);
 
@@ -162,7 +458,6 @@ namespace ChainmailAndLead.Tests
             game.Wait(1f);
             Assert.Empty(battle.InScene);
             for (int i = 0; i < 20 && Camera.main.transform.forward.z > -0.5f; i++) game.Run("look 200 0");
-            log.WriteLine("fwd " + Camera.main.transform.forward);
             Assert.True(StepUntil(game, () => battle.InScene.Count == battle.Total, 2f));
 
             // A Viking hurt: the clash starts at once.
@@ -181,7 +476,6 @@ namespace ChainmailAndLead.Tests
             GameManager manager = null;
             foreach (GameManager m in PlayerLoop.All<GameManager>()) manager = m;
             Assert.True(manager.IsOver && manager.Won);
-            log.WriteLine("t " + Time.time);
         }
     }
 }

@@ -17,6 +17,7 @@ namespace ChainmailAndLead.Tests
             PlayerLoop.DestroyAll();
             var game = new Game(new StringWriter());
             game.Boot(Path.Combine(Path.GetTempPath(), "camphud-test-" + Guid.NewGuid().ToString("N") + ".json"));
+            UnityEngine.Random.InitState(1066); // the same run each time
             if (!battle) game.Assets.Battle = null;
             setup?.Invoke(game.Assets);
             game.Load(StageScene.Name);
@@ -182,6 +183,11 @@ namespace ChainmailAndLead.Tests
             Assert.Equal("2", Line(game, "HUD/koLabel"));
             Assert.Equal("x3", Line(game, "HUD/grenadeLabel"));
             Assert.Equal("+1 GRENADE", Line(game, "HUD/noticeLabel"));
+
+            // Fallen, he comes back with the reinforcements, and is told how many are left.
+            Live<PlayerController>().GetComponent<Health>().TakeDamage(1e6f);
+            Assert.True(StepUntil(game, () => Line(game, "HUD/noticeLabel") == "REINFORCEMENTS - 4 LEFT", 4.5f));
+            Assert.Equal("HP 100", Line(game, "HUD/healthLabel"));
         }
 
         static bool Has(VisualElement element, string cls) => element.ClassListContains(cls);
@@ -212,37 +218,47 @@ namespace ChainmailAndLead.Tests
             VisualElement root = hud.GetComponent<UIDocument>().rootVisualElement;
             VisualElement hit = root.Q("hitMarker"), blocked = root.Q("blockedMarker"), broken = root.Q("brokenMarker");
 
-            // The carbine goes through the shield into the mail.
+            // Down the carbine's sights: through the shield into the mail.
+            Assert.True(game.Run("hold Player/Aim 1 0"));
+            game.Wait(0.3f);
             Assert.True(game.Run("aim Viking Shieldman"));
             Assert.True(game.Run("press Player/Attack"));
             Assert.True(StepUntil(game, () => Has(hit, "hit-marker--visible"), 0.5f));
             Assert.True(Has(blocked, "shield-marker--visible"));
             Assert.Equal("CHAINMAIL / GO FOR THE HEAD", Line(game, "HUD/lessonLabel"));
 
-            // The rifle, scoped, with no way through the shield.
+            // The rifle, scoped, with no way through a shield.
             Assert.True(game.Run("press Player/Previous"));
-            Assert.True(game.Run("hold Player/Aim 1 0"));
             Assert.True(StepUntil(game, () => root.Q("scope").style.visibility.value == Visibility.Visible, 1f));
             Assert.Equal(Visibility.Hidden, root.Q("crosshair").style.visibility.value);
-            game.Wait(0.5f);
-            Assert.True(game.Run("aim Viking Shieldman"));
+            Assert.True(game.Run("aim Shield"));
             Assert.True(game.Run("press Player/Attack"));
             Assert.True(StepUntil(game, () => Line(game, "HUD/lessonLabel") == "SHIELD / SHOTGUN OR GRENADE BREAKS IT", 0.5f));
             Assert.True(Has(blocked, "shield-marker--visible"));
-            Assert.True(game.Run("hold Player/Aim 0 0"));
-            game.Step();
+
+            // The shotgun, close, breaks one; the scope is gone with the rifle.
+            Assert.True(game.Run("press Player/Next"));
+            Assert.True(game.Run("press Player/Next"));
             Assert.Equal(Visibility.Hidden, root.Q("scope").style.visibility.value);
-
-            // The shotgun breaks it.
-            Assert.True(game.Run("press Player/Next"));
-            Assert.True(game.Run("press Player/Next"));
-            game.Wait(0.5f);
-            Assert.True(game.Run("aim Viking Shieldman"));
-            Assert.True(game.Run("press Player/Attack"));
-            Assert.True(StepUntil(game, () => Has(broken, "shield-marker--visible"), 0.5f));
+            front = viking.transform.position + viking.transform.forward * 5f;
+            Put(front.x, front.z);
+            player.GetComponent<Health>().Revive(1f);
+            game.Wait(0.3f);
+            // A shot or two, as the spread falls.
+            for (int shot = 0; shot < 3 && !Has(broken, "shield-marker--visible"); shot++)
+            {
+                Assert.True(game.Run("aim Shield"));
+                Assert.True(game.Run("press Player/Attack"));
+                StepUntil(game, () => Has(broken, "shield-marker--visible"), 0.8f);
+            }
+            Assert.True(Has(broken, "shield-marker--visible"));
             Assert.False(Has(blocked, "shield-marker--visible"));
+            Assert.True(game.Run("hold Player/Aim 0 0"));
 
-            // An axe from his right: the flash, and the marker on the ring's right.
+            // Back from the wall, an axe from his right: the flash, and the marker on the ring's right.
+            front = viking.transform.position + viking.transform.forward * 25f;
+            Put(front.x, front.z);
+            game.Wait(0.5f);
             PointBattle battle = Live<PointBattle>();
             Health health = player.GetComponent<Health>();
             float before = health.Current;
@@ -311,30 +327,125 @@ namespace ChainmailAndLead.Tests
             Assert.Equal("THE FORD BROKEN", Line(game, "HUD/newsLabel"));
         }
 
-        [Fact]
-        public void ZZExplore()
+        static VisualElement[] Marks(VisualElement map, string cls)
         {
-            var log = new System.Text.StringBuilder();
-            Game game = Stage(true, a => { a.Battle.raidSize = 0; a.Battle.autoClashAfter = 100f; a.Carbine.shieldDamage = 0f; });
-            game.Wait(0.5f);
-            Transform player = Live<PlayerController>().transform;
-            Enemy viking = null;
-            foreach (var enemy in PlayerLoop.All<Enemy>())
-                if (enemy.Data == game.Assets.Shieldman && (viking == null || (enemy.transform.position - player.position).sqrMagnitude < (viking.transform.position - player.position).sqrMagnitude))
-                    viking = enemy;
-            Vector3 at = viking.transform.position - viking.transform.forward * -12f;
-            log.Append("viking at " + viking.transform.position + " fwd " + viking.transform.forward + "\n");
-            Put(viking.transform.position.x + viking.transform.forward.x * 12f, viking.transform.position.z + viking.transform.forward.z * 12f);
-            player.GetComponent<Health>().Revive(600f);
-            VisualElement root = Live<Hud>().GetComponent<UIDocument>().rootVisualElement;
-            game.Run("aim Viking Shieldman");
-            game.Run("press Player/Attack");
-            for (int i = 0; i < 30; i++)
+            var found = new System.Collections.Generic.List<VisualElement>();
+            foreach (VisualElement child in map.Children())
+                if (child.ClassListContains(cls)) found.Add(child);
+            return found.ToArray();
+        }
+
+        // The minimap: the camps (the final one marked, a captured one cleared), the points (the
+        // current one, then cleared), the English line, the relief, the leaders (the point's boss
+        // marked), the Vikings of the last stand, and the player where he is and facing his way.
+        [Fact]
+        public void TheMinimapMarksCampsPointsTheEnglishTheReliefTheLeadersTheVikingsAndThePlayer()
+        {
+            Game game = Stage(true, a =>
             {
+                a.Battle.raidSize = 0;
+                a.Battle.autoClashAfter = 1f;
+                a.Relief.earliest = 0f;
+                a.Relief.markAt = 0f;
+            });
+            PointBattle battle = Live<PointBattle>();
+            StageDirector director = Live<StageDirector>();
+            VisualElement map = Live<Minimap>().GetComponent<UIDocument>().rootVisualElement.Q("minimap");
+            game.Wait(0.5f);
+
+            VisualElement[] camps = Marks(map, "minimap-camp");
+            Assert.Equal(3, camps.Length);
+            Assert.Single(Marks(map, "minimap-camp--boss"));
+            Assert.Empty(Marks(map, "minimap-camp--cleared"));
+            VisualElement[] points = Marks(map, "minimap-point");
+            Assert.Equal(battle.PointCount, points.Length);
+            Assert.True(Has(points[0], "minimap-point--current"));
+            VisualElement[] leaders = Marks(map, "minimap-leader");
+            Assert.True(leaders[0].visible && leaders[1].visible);
+            Assert.True(Has(leaders[battle.Data.points[0].boss], "minimap-leader--boss"));
+
+            // The player: where he stands, and his heading.
+            Transform player = Live<PlayerController>().transform;
+            VisualElement marker = Marks(map, "minimap-player")[0];
+            Vector2 at = Minimap.ToMap(player.position, new Vector2(200f, 200f), 400f) * 240f;
+            Assert.Equal(at.x, marker.style.translate.value.x.value, 1);
+            Assert.Equal(at.y, marker.style.translate.value.y.value, 1);
+            player.rotation = Quaternion.Euler(0f, 90f, 0f);
+            game.Step();
+            Assert.Equal(90f, marker.style.rotate.value.angle.value, 1);
+
+            // The English line once formed, the relief once marked.
+            VisualElement english = Marks(map, "minimap-english")[0], relief = Marks(map, "minimap-relief")[0];
+            Assert.False(relief.visible);
+            Assert.True(StepUntil(game, () => battle.ReliefActive, 6f));
+            game.Step();
+            Assert.True(english.visible);
+            Assert.True(relief.visible);
+
+            // A camp captured.
+            Camp longship = CampNamed("Longship Camp");
+            Put(50f, 210f);
+            Assert.True(StepUntil(game, () => longship.CaptainHealth != null, 0.5f));
+            longship.CaptainHealth.TakeDamage(1e6f);
+            game.Step();
+            for (int i = 0; i < camps.Length; i++)
+                Assert.Equal(director.Camps[i] == longship, Has(camps[i], "minimap-camp--cleared"));
+
+            // The last stand shows its men; the point taken is cleared and the next is current.
+            VisualElement[] vikings = Marks(map, "minimap-viking");
+            for (int frames = 0; battle.Left > battle.Data.lastStand && frames < 60; frames++)
+            {
+                foreach (Enemy man in new System.Collections.Generic.List<Enemy>(battle.InScene))
+                    if (battle.Left > battle.Data.lastStand && !man.Health.IsDead && man != battle.Leader(0) && man != battle.Leader(1))
+                        man.Health.TakeDamage(1e6f);
                 game.Step();
-                log.Append(i + " hit " + string.Join(",", root.Q("hitMarker").GetClasses()) + " blocked " + string.Join(",", root.Q("blockedMarker").GetClasses()) + " broken " + string.Join(",", root.Q("brokenMarker").GetClasses()) + " lesson " + Line(game, "HUD/lessonLabel") + "\n");
             }
-            File.WriteAllText("/tmp/explore.txt", log.ToString());
+            Assert.True(battle.LastStand);
+            game.Step();
+            Assert.Contains(vikings, v => v.visible);
+            for (int frames = 0; battle.CurrentPoint == 0 && frames < 60; frames++)
+            {
+                foreach (Enemy man in new System.Collections.Generic.List<Enemy>(battle.InScene))
+                    if (!man.Health.IsDead) man.Health.TakeDamage(1e6f);
+                game.Step();
+            }
+            game.Step();
+            Assert.True(Has(points[0], "minimap-point--cleared"));
+            Assert.True(Has(points[1], "minimap-point--current"));
+        }
+
+        // The news: a lower kind waits behind a higher one and is shown when it expires.
+        [Fact]
+        public void LowerNewsWaitsItsTurnBehindHigherNews()
+        {
+            var news = new WarNews(3f);
+            news.Post(WarNews.Kind.Broken, 1, 0f);
+            news.Post(WarNews.Kind.Slain, 2, 1f);
+            Assert.True(news.Tick(1f));
+            Assert.Equal(WarNews.Kind.Broken, news.Shown);
+            Assert.False(news.Tick(2f));
+            Assert.True(news.Tick(3f));
+            Assert.Equal(WarNews.Kind.Slain, news.Shown);
+            Assert.Equal(2, news.ShownId);
+            Assert.True(news.Tick(6f));
+            Assert.Equal(WarNews.Kind.None, news.Shown);
+        }
+
+        // Each lesson is told once, and the shield one only for a gun with no way through it.
+        [Fact]
+        public void EachWeaponLessonIsToldOnce()
+        {
+            var lessons = new WeaponLessons();
+            var carbine = ScriptableObject.CreateInstance<WeaponData>();
+            carbine.penetration = 1;
+            var pistol = ScriptableObject.CreateInstance<WeaponData>();
+            var mail = ScriptableObject.CreateInstance<EnemyData>();
+            Assert.Null(lessons.ShieldHit(PlayerBullets.ShieldOutcome.Blocked, carbine));
+            Assert.Null(lessons.ShieldHit(PlayerBullets.ShieldOutcome.Cracked, pistol));
+            Assert.Equal(WeaponLessons.Shield, lessons.ShieldHit(PlayerBullets.ShieldOutcome.Blocked, pistol));
+            Assert.Null(lessons.ShieldHit(PlayerBullets.ShieldOutcome.Blocked, pistol));
+            Assert.Equal(WeaponLessons.Mail, lessons.ArmourHit(mail));
+            Assert.Null(lessons.ArmourHit(mail));
         }
     }
 }

@@ -17,6 +17,7 @@ namespace ChainmailAndLead.Tests
             var output = new StringWriter();
             var game = new Game(output);
             game.Boot(Path.Combine(Path.GetTempPath(), "host-test-" + Guid.NewGuid().ToString("N") + ".json"));
+            UnityEngine.Random.InitState(1066); // the same run each time
             PlayerPrefs.SetInt(StageDirector.SelectedTierKey, 1);
 
             game.Load("MainMenu");

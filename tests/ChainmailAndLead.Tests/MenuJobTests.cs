@@ -28,6 +28,7 @@ namespace ChainmailAndLead.Tests
             PlayerLoop.DestroyAll();
             var game = new Game(new StringWriter());
             game.Boot(prefs);
+            UnityEngine.Random.InitState(1066); // the same run each time
             PlayerPrefs.SetInt(StageDirector.SelectedTierKey, tier);
             game.Load(scene);
             return game;

@@ -6,7 +6,7 @@ using Xunit;
 namespace ChainmailAndLead.Tests
 {
     // A Viking's body: the swing, the stagger and the death the killing shot picks play on his
-    // animator, and DeathLift raises the falling model and sets it down when he comes back.
+    // animator (the lift through the host: SoldierTests).
     public class SoldierAnimationTests
     {
         static readonly int Swing = Animator.StringToHash("Swing");
@@ -110,27 +110,6 @@ namespace ChainmailAndLead.Tests
             man.Health.TakeDamage(1000f);
             Frames(3);
             Assert.Contains(State(man), Array.ConvertAll(DeathPoses.RandomStates, Animator.StringToHash));
-        }
-
-        [Fact]
-        public void AListedLiftRaisesTheFallingModelAndTheReturnSetsItDown()
-        {
-            PlayerLoop.DestroyAll();
-            EnemySpawner spawner = Camp(out EnemyData data, out Avatar avatar);
-            data.deathLifts.lifts = new[] { new DeathLiftData.Lift { avatar = avatar, state = DeathPoses.FrontState, metres = 0.4f } };
-            Enemy man = spawner.Spawn(data, Vector3.zero, Quaternion.identity, _ => { });
-            Animator body = man.GetComponentInChildren<Animator>();
-            Frames(1);
-
-            ShootDead(man, Vector3.back);
-            Frames(1);
-            // The fall's clip drives DeathLift up to 1; the stand-in plays no clips, so it is set here.
-            body.SetFloat(DeathLift.ParameterId, 1f);
-            Frames(1);
-            Assert.Equal(0.4f, body.transform.localPosition.y, 4);
-
-            Assert.Same(man, spawner.Spawn(data, Vector3.zero, Quaternion.identity, _ => { }));
-            Assert.Equal(0f, body.transform.localPosition.y, 4);
         }
     }
 }

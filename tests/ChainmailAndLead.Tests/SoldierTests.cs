@@ -17,6 +17,7 @@ namespace ChainmailAndLead.Tests
             PlayerLoop.DestroyAll();
             var game = new Game(new StringWriter());
             game.Boot(Path.Combine(Path.GetTempPath(), "soldier-test-" + Guid.NewGuid().ToString("N") + ".json"));
+            UnityEngine.Random.InitState(1066); // the same run each time
             return game;
         }
 
@@ -85,13 +86,12 @@ namespace ChainmailAndLead.Tests
         {
             Game game = Fresh();
             game.Assets.Battle.points[0].companies[1].leaderAhead = 0f;
-            game.Assets.Battle.meleeAfter = 4f;
+            game.Assets.Battle.meleeAfter = 10f;
             game.Assets.Spearman.attackDamage = game.Assets.Shieldman.attackDamage = 60f;
             game.Load(StageScene.Name);
             PointBattle battle = One<PointBattle>();
             game.Wait(1f);
             float startZ = battle.EnglishInScene.Average(a => a.transform.position.z);
-            var log = new System.Text.StringBuilder();
             bool paired = false, backed = false, melee = false, routed = false, restless = false;
             for (int i = 0; i < 60 && !(paired && backed && melee && routed); i++)
             {
@@ -105,13 +105,171 @@ namespace ChainmailAndLead.Tests
                     routed |= a.Routing;
                 }
                 restless |= battle.InScene.Any(e => Wiring.Get<EnemyBrain>(e, "brain").Restless);
-                log.AppendLine(Time.time + " " + paired + backed + melee + routed + restless + " z=" + battle.EnglishInScene.Average(a => a.transform.position.z) + " eng=" + battle.EnglishAlive);
-                File.WriteAllText("/tmp/j16dbg.txt", log.ToString());
             }
             Assert.True(battle.EnglishInScene.Average(a => a.transform.position.z) > startZ + 20f, "walked up to their places");
             Assert.True(paired && backed, "paired with a foe and backed the front man");
             Assert.True(melee, "went to the brawl's spots");
             Assert.True(routed, "broke and fell back");
+            // The Vikings standing at their posts before the charge grew restless.
+            Assert.True(restless, "Vikings went restless");
+        }
+
+        static void Teleport(Vector3 at)
+        {
+            Transform player = One<PlayerController>().transform;
+            at.y = StageScene.HeightAt(at.x, at.z, true);
+            player.position = at;
+        }
+
+        static Enemy Dead() => PlayerLoop.All<Enemy>().First(e => e.Health.IsDead);
+
+        // A spearman shot dead from in front falls forward through SoldierAnimation, his fall's
+        // lift raises the model, the body lies and then sinks, and the man comes back from the
+        // pool on his feet, whole, with the model set down.
+        [Fact]
+        public void DeadFallLiftLieSinkAndComeBackClean()
+        {
+            Game game = Fresh();
+            game.Assets.Shieldman = game.Assets.Spearman;
+            game.Assets.Spearman.maxHealth = 40f;
+            string[] deaths = new[] { DeathPoses.FrontState, DeathPoses.BackState, DeathPoses.LeftState, DeathPoses.RightState,
+                DeathPoses.HeadFrontState, DeathPoses.HeadBackState, DeathPoses.RunningState }.Concat(DeathPoses.RandomStates).ToArray();
+            game.Assets.DeathLifts.lifts = game.Assets.SoldierAvatars.SelectMany(a =>
+                deaths.Select(d => new DeathLiftData.Lift { avatar = a, state = d, metres = 0.3f })).ToArray();
+            game.Load(FeelLabScene.Name);
+            game.Wait(2f);
+            Run(game, "hold Player/Aim 1 0");
+            game.Wait(0.5f);
+            for (int shot = 0; shot < 10 && !PlayerLoop.All<Enemy>().Any(e => e.Health.IsDead); shot++)
+            {
+                Run(game, "aim Viking Spearman");
+                Run(game, "press Player/Attack");
+                game.Wait(0.2f);
+            }
+            game.Wait(0.3f);
+
+            Enemy man = Dead();
+            Animator body = man.GetComponentInChildren<Animator>();
+            int state = body.GetCurrentAnimatorStateInfo(0).shortNameHash;
+            Assert.Contains(state, deaths.Select(Animator.StringToHash));
+            // The fall's clip drives DeathLift; the stand-in plays no clips, so it is set here.
+            body.SetFloat(DeathLift.ParameterId, 1f);
+            game.Step();
+            Assert.Equal(0.3f, body.transform.localPosition.y, 3);
+            Assert.False(man.Sinking);
+
+            game.Wait(2f);
+            Assert.True(man.Sinking);
+            game.Wait(3f);
+            Assert.False(man.Health.IsDead);
+            Assert.Equal(40f, man.Health.Current);
+            Assert.Equal(Animator.StringToHash("Locomotion"), body.GetCurrentAnimatorStateInfo(0).shortNameHash);
+            Assert.Equal(0f, body.transform.localPosition.y, 3);
+            Assert.All(man.GetComponentsInChildren<Collider>(), c => Assert.True(c.enabled));
+        }
+
+        // Axe throwers at the raiders' camp throw at a player in sight; a guard of the longship
+        // camp holds his place and throws at a player who shoots him through his armour.
+        [Fact]
+        public void ThrowersThrowAndGuardsHoldAndAnswerAShot()
+        {
+            Game game = Fresh();
+            game.Load(StageScene.Name);
+            Teleport(new Vector3(60f, 0f, 85f));
+            var thrown = new HashSet<string>();
+            for (int i = 0; i < 600 && thrown.Count == 0; i++)
+            {
+                game.Step();
+                foreach (EnemyProjectile axe in PlayerLoop.All<EnemyProjectile>()) thrown.Add(axe.name);
+            }
+            Assert.NotEmpty(thrown);
+
+            Teleport(new Vector3(50f, 0f, 255f));
+            game.Wait(2f);
+            Enemy guard = PlayerLoop.All<Enemy>().First(e => e.Data == game.Assets.Guard);
+            Vector3 spot = guard.transform.position;
+            int before = PlayerLoop.All<EnemyProjectile>().Count();
+            Run(game, "aim Viking Guard");
+            Run(game, "press Player/Attack");
+            bool answered = false;
+            for (int i = 0; i < 300 && !answered; i++)
+            {
+                game.Step();
+                answered = PlayerLoop.All<EnemyProjectile>().Any();
+            }
+            Assert.True(answered, "a guard threw back");
+            Assert.True(Vector3.Distance(guard.transform.position, spot) <= game.Assets.Guard.guardStep + 0.5f, "held his place");
+        }
+
+        // Sound: the player's gun fires its shot and tail on the voices PlayerFeedback keeps, a
+        // reload and a hurt sound on his own source; the voice bank cries a man's death and
+        // sounds the charge's crowd.
+        [Fact]
+        public void ShotsReloadsHurtDeathCriesAndTheChargeAreHeard()
+        {
+            Game game = Fresh();
+            game.Load(StageScene.Name);
+            game.Wait(0.5f);
+            GameObject player = One<PlayerController>().gameObject;
+            Run(game, "press Player/Attack");
+            game.Wait(0.3f);
+            AudioSource[] sources = player.GetComponentsInChildren<AudioSource>();
+            Assert.Contains(sources, s => s.isPlaying && s.clip != null && s.clip.name.StartsWith("carbine shot"));
+            Assert.Contains(sources, s => s.isPlaying && s.clip != null && s.clip.name.StartsWith("carbine tail"));
+            AudioSource own = player.transform.Find("Player Audio").GetComponent<AudioSource>();
+            game.Wait(1f);
+            Assert.False(own.isPlaying);
+            Run(game, "press Player/Reload");
+            Assert.True(own.isPlaying, "reload");
+            game.Wait(2.5f);
+            player.GetComponent<Health>().TakeDamage(5f);
+            Assert.True(own.isPlaying, "hurt");
+
+            // Up to the ford, within earshot: ten men fall at once, and no more cry than the limit.
+            Teleport(StageScene.PointAnchors[0] + new Vector3(0f, 0f, -25f));
+            game.Wait(0.5f);
+            VoiceBank bank = One<VoiceBank>();
+            PointBattle battle = One<PointBattle>();
+            foreach (Enemy man in battle.InScene.Take(10).ToList()) man.Health.TakeDamage(10000f);
+            game.Step();
+            Assert.Contains(bank.GetComponentsInChildren<AudioSource>(), s => s.isPlaying && s.clip != null && s.clip.name.StartsWith("death cry"));
+            Assert.InRange(bank.PeakInWindow, 1, 3); // VoiceBank.startsPerWindow
+            Assert.True(bank.Refused > 0);
+
+            bool charge = false;
+            for (int i = 0; i < 40 * 60 && !charge; i++)
+            {
+                game.Step();
+                charge = bank.transform.Find("Crowd").GetComponent<AudioSource>() is AudioSource crowd && crowd.isPlaying && crowd.clip.name.StartsWith("charge crowd");
+            }
+            Assert.True(charge, "the charge's crowd");
+        }
+
+        // The world's dressing: the far crowds show at the start and give way to the near ones
+        // at the last zone, the backdrop stays under the player, and every man wears one body.
+        [Fact]
+        public void CrowdsSwitchByZoneBackdropFollowsAndEachManWearsOneBody()
+        {
+            Game game = Fresh();
+            game.Load(StageScene.Name);
+            game.Wait(1f);
+            var crowds = Wiring.Get<StageZones.CrowdPhase[]>(One<StageZones>(), "crowds");
+            GameObject far = crowds[0].crowd, near = crowds[1].crowd;
+            Assert.True(far.activeSelf);
+            Assert.False(near.activeSelf);
+
+            Teleport(StageScene.PointAnchors[2] + new Vector3(0f, 0f, -20f));
+            game.Wait(0.5f);
+            Assert.False(far.activeSelf);
+            Assert.True(near.activeSelf);
+            Vector3 player = One<PlayerController>().transform.position;
+            Transform backdrop = One<Backdrop>().transform;
+            Assert.Equal(player.x, backdrop.position.x, 2);
+            Assert.Equal(player.z, backdrop.position.z, 2);
+
+            var men = PlayerLoop.All<Enemy>().Cast<Component>().Concat(PlayerLoop.All<Ally>()).ToList();
+            Assert.NotEmpty(men);
+            Assert.All(men, m => Assert.Single(m.GetComponentsInChildren<Animator>()));
         }
     }
 }

@@ -122,6 +122,7 @@ namespace ChainmailAndLead.Tests
         {
             var game = new Game(TextWriter.Null);
             game.Boot(Path.Combine(Path.GetTempPath(), System.Guid.NewGuid() + ".json"));
+            UnityEngine.Random.InitState(1066); // the same run each time
             game.Load(StageScene.Name);
             game.Wait(0.5f);
 
