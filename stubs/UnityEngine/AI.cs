@@ -19,7 +19,6 @@ namespace UnityEngine.AI
     {
         internal Vector3[] cornerList = new Vector3[0];
 
-        public Vector3[] corners => (Vector3[])cornerList.Clone();
         public NavMeshPathStatus status { get; internal set; }
     }
 
@@ -157,12 +156,6 @@ namespace UnityEngine.AI
         public NavMeshPathStatus pathStatus => path.status;
         public bool isOnNavMesh => isActiveAndEnabled && NavMesh.OnGround(transform.position, NavMesh.AllAreas, out _);
         public float remainingDistance => pending ? float.PositiveInfinity : Remaining(transform.position);
-
-        public Vector3 destination
-        {
-            get => pending || hasPath ? target : transform.position;
-            set => SetDestination(value);
-        }
 
         // The path is worked out in the agent's next update.
         public bool SetDestination(Vector3 target)

@@ -86,7 +86,5 @@ namespace UnityEngine.Audio
             exposed[name] = value;
             return true;
         }
-
-        public bool GetFloat(string name, out float value) => exposed.TryGetValue(name, out value);
     }
 }

@@ -227,7 +227,6 @@ namespace UnityEngine.InputSystem.Controls
         private bool tapped;
 
         public string name { get; }
-        public bool isPressed => tapped;
         public bool wasPressedThisFrame => tapped;
 
         internal ButtonControl(string name) { this.name = name; }

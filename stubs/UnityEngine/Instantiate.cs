@@ -22,9 +22,6 @@ namespace UnityEngine
             return Clone(original, parent, keep ? source.transform.position : default(Vector3), keep ? source.transform.rotation : default(Quaternion), keep);
         }
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
-            Clone(original, null, position, rotation, true);
-
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
             Clone(original, parent, position, rotation, true);
 

@@ -1,6 +1,4 @@
 // Stand-in for UnityEngine.Object: name, identity, Unity's `==` against destroyed objects, Destroy (deferred to the frame's end).
-using System;
-
 namespace UnityEngine
 {
     public partial class Object
@@ -16,8 +14,6 @@ namespace UnityEngine
             get { var c = this as Component; return c != null && c.go != null ? c.go.name : ownName; }
             set { var c = this as Component; if (c != null && c.go != null) c.go.name = value; else ownName = value; }
         }
-
-        public int GetInstanceID() => id;
 
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
@@ -38,8 +34,6 @@ namespace UnityEngine
         public static bool operator ==(Object x, Object y) => Same(x, y);
 
         public static bool operator !=(Object x, Object y) => !Same(x, y);
-
-        public static implicit operator bool(Object exists) => !Same(exists, null);
 
         public static void Destroy(Object obj)
         {

@@ -13,7 +13,6 @@ namespace UnityEngine
         internal Collider m_Collider;
 
         public Collider collider => m_Collider;
-        public Transform transform => m_Collider != null ? m_Collider.transform : null;
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }

@@ -36,15 +36,6 @@ namespace UnityEngine
 
         public static float VerticalToHorizontalFieldOfView(float verticalFieldOfView, float aspectRatio) =>
             2f * Mathf.Atan(Mathf.Tan(verticalFieldOfView * Mathf.Deg2Rad * 0.5f) * aspectRatio) * Mathf.Rad2Deg;
-
-        // (0,0) bottom left to (1,1) top right; z is the depth in front of the camera in world units.
-        public Vector3 WorldToViewportPoint(Vector3 position)
-        {
-            Vector3 local = Quaternion.Inverse(transform.rotation) * (position - transform.position);
-            float halfHeight = local.z * Mathf.Tan(fieldOfView * Mathf.Deg2Rad * 0.5f);
-            if (halfHeight == 0f) return new Vector3(0.5f, 0.5f, 0f);
-            return new Vector3(0.5f + 0.5f * local.x / (halfHeight * aspect), 0.5f + 0.5f * local.y / halfHeight, local.z);
-        }
     }
 
     public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }

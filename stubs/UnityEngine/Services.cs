@@ -12,12 +12,9 @@ namespace UnityEngine
     {
         public static bool isDebugBuild => true;
 
-        public static void Log(object message) => Console.Out.WriteLine(message);
-        public static void Log(object message, Object context) => Log(message);
         public static void LogWarning(object message) => Console.Out.WriteLine("warning: " + message);
         public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Console.Out.WriteLine("error: " + message);
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception) => LogError(exception);
     }
 
@@ -27,7 +24,6 @@ namespace UnityEngine
         {
             public Dictionary<string, int> ints { get; set; } = new Dictionary<string, int>();
             public Dictionary<string, float> floats { get; set; } = new Dictionary<string, float>();
-            public Dictionary<string, string> strings { get; set; } = new Dictionary<string, string>();
         }
 
         private static Store store;
@@ -52,13 +48,8 @@ namespace UnityEngine
 
         public static int GetInt(string key, int defaultValue = 0) => Prefs.ints.TryGetValue(key, out var v) ? v : defaultValue;
         public static float GetFloat(string key, float defaultValue = 0f) => Prefs.floats.TryGetValue(key, out var v) ? v : defaultValue;
-        public static string GetString(string key, string defaultValue = "") => Prefs.strings.TryGetValue(key, out var v) ? v : defaultValue;
         public static void SetInt(string key, int value) => Prefs.ints[key] = value;
         public static void SetFloat(string key, float value) => Prefs.floats[key] = value;
-        public static void SetString(string key, string value) => Prefs.strings[key] = value;
-        public static bool HasKey(string key) => Prefs.ints.ContainsKey(key) || Prefs.floats.ContainsKey(key) || Prefs.strings.ContainsKey(key);
-
-        public static void DeleteAll() => store = new Store();
 
         public static void Save()
         {
@@ -124,7 +115,6 @@ namespace UnityEngine
 
     public static class Application
     {
-        public static bool isPlaying => true;
 
         public static event Action quitting;
 

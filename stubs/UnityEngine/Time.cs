@@ -12,7 +12,6 @@ namespace UnityEngine
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
 
         internal static void Advance(float unscaled)
         {

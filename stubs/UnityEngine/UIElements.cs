@@ -33,9 +33,6 @@ namespace UnityEngine.UIElements
 
     public interface IVisualElementScheduledItem
     {
-        VisualElement element { get; }
-        bool isActive { get; }
-        void Resume();
         void Pause();
         void ExecuteLater(long delayMs);
     }
@@ -56,7 +53,6 @@ namespace UnityEngine.UIElements
 
         public string name { get; set; }
         public VisualElement parent { get; private set; }
-        public int childCount => children.Count;
         public PickingMode pickingMode { get; set; }
         public UsageHints usageHints { get; set; }
         public IStyle style => inline;
@@ -87,7 +83,6 @@ namespace UnityEngine.UIElements
             parent = null;
         }
 
-        public IEnumerable<string> GetClasses() => classes;
         public bool ClassListContains(string cls) => classes.Contains(cls);
         public void RemoveFromClassList(string className) => classes.Remove(className);
         public void EnableInClassList(string className, bool enable)
@@ -237,7 +232,6 @@ namespace UnityEngine.UIElements
     public class Label : TextElement
     {
         public Label() { }
-        public Label(string text) { this.text = text; }
     }
 
     public class Button : TextElement
@@ -250,8 +244,6 @@ namespace UnityEngine.UIElements
 
     public interface INotifyValueChanged<T>
     {
-        T value { get; set; }
-        void SetValueWithoutNotify(T newValue);
     }
 
     public static class INotifyValueChangedExtensions

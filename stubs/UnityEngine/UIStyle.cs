@@ -88,7 +88,6 @@ namespace UnityEngine.UIElements
     {
         public Color value { get; set; }
         public StyleColor(Color v) { value = v; }
-        public static implicit operator StyleColor(Color v) => new StyleColor(v);
     }
 
     public struct StyleBackground
@@ -109,7 +108,6 @@ namespace UnityEngine.UIElements
     {
         public Scale value { get; set; }
         public StyleScale(Scale v) { value = v; }
-        public static implicit operator StyleScale(Scale v) => new StyleScale(v);
     }
 
     public struct StyleTranslate
