@@ -80,6 +80,16 @@ namespace ChainmailAndLead.Tests
             BattleUnit left = battle.VikingUnit(0), right = battle.VikingUnit(1);
             BattleUnit english = battle.EnglishUnitsOf[0], beside = battle.EnglishUnitsOf[1];
 
+            // An Englishman down: the Vikings, winning, go forward on their own. Then four of them
+            // fall to the English: the general bids the advancing units hold.
+            foreach (Ally man in battle.EnglishInScene)
+                if (man != battle.EnglishUnitsOf.Leader(0) && battle.EnglishUnitsOf.UnitOf(man.SlotLateral) == 0) { man.GetComponent<Health>().TakeDamage(1e6f); break; }
+            Assert.True(StepUntil(game, () => left.Order == UnitOrder.Advance, 2f));
+            for (int i = 0, felled = 0; felled < 4; i++)
+                if (battle.InScene[i] != battle.Leader(battle.CompanyOf(i)) && battle.CompanyOf(i) == felled % 2) { battle.InScene[i].Unit.TakeSoldierBlow(1e6f); felled++; i = -1; }
+            Assert.True(StepUntil(game, () => battle.VikingGeneral.Holds > 0, 1.5f));
+            Assert.True(left.Order == UnitOrder.Hold && left.Commanded);
+
             // A unit low in heart, with its leader: the Viking general bids it rally.
             left.Morale = 0.52f;
             Assert.True(StepUntil(game, () => battle.VikingGeneral.Rallies > 0, 2f));
@@ -104,6 +114,13 @@ namespace ChainmailAndLead.Tests
             GameObject flag = battle.EnglishBanner(1);
             Assert.True(flag.activeSelf);
             Assert.True(Vector3.Distance(flag.transform.position, leader.transform.position) < 2f);
+
+            // Low in heart, short of a rout: the unit wavers, its men shaken, and rallies, whatever it was bidden.
+            BattleUnit third = battle.EnglishUnitsOf[2];
+            third.Morale = 0.4f;
+            Assert.True(StepUntil(game, () => third.Wavering, 1.5f));
+            Assert.True(!third.Routed && third.Order == UnitOrder.Rally);
+            Assert.Contains(battle.EnglishInScene, man => battle.EnglishUnitsOf.UnitOf(man.SlotLateral) == 2 && man.InDisorder);
         }
 
         static Transform BannerOf(string name)
@@ -265,7 +282,7 @@ namespace ChainmailAndLead.Tests
                 a.Relief.earliest = a.Relief.markAt = a.Relief.cooldown = 0f;
                 a.Relief.helpKills = 3;
                 a.Relief.windowSeconds = 2f;
-                a.Relief.maxMarks = 2;
+                a.Relief.maxMarks = 3;
             });
             PointBattle battle = Battle();
             Assert.True(StepUntil(game, () => battle.ReliefActive, 3f));
@@ -287,7 +304,19 @@ namespace ChainmailAndLead.Tests
             Assert.True(StepUntil(game, () => battle.ReliefActive, 2f));
             Assert.True(StepUntil(game, () => battle.ReliefMissedAt > 0f, 3f));
             Assert.False(battle.ReliefActive);
+
+            // Marked once more, and the pressing company, shaken, blasted by a grenade that kills
+            // nobody: it wavers, and that relieves the English too.
+            Assert.True(StepUntil(game, () => battle.ReliefActive, 2f));
+            BattleUnit pressing = battle.VikingUnit(battle.ReliefPresser);
+            pressing.Morale = 0.6f;
+            game.Assets.Grenades.maxDamage = 0f;
+            blast.Invoke(One<PlayerGrenades>(), new object[] { battle.ReliefAt });
+            Assert.True(StepUntil(game, () => battle.ReliefPhase == ReliefObjective.Phase.Helped, 1.5f));
+            Assert.True(pressing.Wavering && battle.ReliefKills == 0);
         }
+
+        static readonly System.Reflection.MethodInfo blast = typeof(PlayerGrenades).GetMethod("Blast", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
 
         [Fact]
         public void GroundTaken()

@@ -88,12 +88,14 @@ namespace ChainmailAndLead.Tests
             game.Assets.Battle.points[0].companies[1].leaderAhead = 0f;
             game.Assets.Battle.meleeAfter = 10f;
             game.Assets.Spearman.attackDamage = game.Assets.Shieldman.attackDamage = 60f;
+            game.Assets.Spearman.restlessAfter = game.Assets.Shieldman.restlessAfter = 2f;
             game.Load(StageScene.Name);
             PointBattle battle = One<PointBattle>();
+            GameObject ring = One<ReliefMarker>().transform.Find("ReliefRing").gameObject;
             game.Wait(1f);
             float startZ = battle.EnglishInScene.Average(a => a.transform.position.z);
-            bool paired = false, backed = false, melee = false, routed = false, restless = false;
-            for (int i = 0; i < 60 && !(paired && backed && melee && routed); i++)
+            bool paired = false, backed = false, melee = false, routed = false, restless = false, gaveUp = false, marked = false;
+            for (int i = 0; i < 60 && !(paired && backed && melee && routed && marked); i++)
             {
                 game.Wait(1f);
                 foreach (Ally a in battle.EnglishInScene)
@@ -105,6 +107,8 @@ namespace ChainmailAndLead.Tests
                     routed |= a.Routing;
                 }
                 restless |= battle.InScene.Any(e => Wiring.Get<EnemyBrain>(e, "brain").Restless);
+                gaveUp |= battle.InScene.Any(e => Wiring.Get<Combatant>(Wiring.Get<Targeting>(e, "targeting"), "shunned") != null);
+                marked |= ring.activeSelf;
             }
             Assert.True(battle.EnglishInScene.Average(a => a.transform.position.z) > startZ + 20f, "walked up to their places");
             Assert.True(paired && backed, "paired with a foe and backed the front man");
@@ -112,6 +116,10 @@ namespace ChainmailAndLead.Tests
             Assert.True(routed, "broke and fell back");
             // The Vikings standing at their posts before the charge grew restless.
             Assert.True(restless, "Vikings went restless");
+            Assert.True(gaveUp, "a Viking stuck in his pairing gave it up");
+            // The same battle raised the clash's dust and the relief ring.
+            Assert.True(Wiring.Get<ParticleSystem>(One<BattleDust>(), "puffs").emitted > 0, "battle dust");
+            Assert.True(marked, "the relief ring");
         }
 
         static void Teleport(Vector3 at)
@@ -166,6 +174,19 @@ namespace ChainmailAndLead.Tests
             Assert.Equal(Animator.StringToHash("Locomotion"), body.GetCurrentAnimatorStateInfo(0).shortNameHash);
             Assert.Equal(0f, body.transform.localPosition.y, 3);
             Assert.All(man.GetComponentsInChildren<Collider>(), c => Assert.True(c.enabled));
+
+            // At the ford every man falls at once: the Vikings, under their yard's cap, all lie;
+            // of the English, 32 lie (PointBattle's yard) and the oldest beyond that sink.
+            game.Load(StageScene.Name);
+            game.Wait(0.5f);
+            PointBattle battle = One<PointBattle>();
+            List<Enemy> vikings = battle.InScene.ToList();
+            List<Ally> english = battle.EnglishInScene.ToList();
+            foreach (Enemy v in vikings) v.Health.TakeDamage(100000f);
+            foreach (Ally a in english) a.GetComponent<Health>().TakeDamage(100000f);
+            game.Step();
+            Assert.All(vikings, v => Assert.True(v.Health.IsDead && !v.Sinking));
+            Assert.Equal(english.Count - 32, english.Count(a => a.Sinking));
         }
 
         // Axe throwers at the raiders' camp throw at a player in sight; a guard of the longship
@@ -187,6 +208,20 @@ namespace ChainmailAndLead.Tests
             Teleport(new Vector3(50f, 0f, 255f));
             game.Wait(2f);
             Enemy guard = PlayerLoop.All<Enemy>().First(e => e.Data == game.Assets.Guard);
+            // Alone he has stepped forward his full step; pressed by three English he gives ground.
+            GuardBrain post = Wiring.Get<GuardBrain>(guard, "guard");
+            Assert.Equal(game.Assets.Guard.guardStep, post.Offset);
+            List<Ally> three = One<PointBattle>().EnglishInScene.Take(3).ToList();
+            List<Vector3> homes = three.Select(a => a.transform.position).ToList();
+            for (int i = 0; i < 60 && post.Offset >= game.Assets.Guard.guardStep; i++)
+            {
+                for (int j = 0; j < 3; j++) three[j].GetComponent<UnityEngine.AI.NavMeshAgent>().Warp(guard.transform.position + new Vector3(j - 1f, 0f, 1.5f));
+                game.Wait(0.1f);
+            }
+            Assert.True(post.Offset < game.Assets.Guard.guardStep, "stepped back when pressed");
+            for (int j = 0; j < 3; j++) three[j].GetComponent<UnityEngine.AI.NavMeshAgent>().Warp(homes[j]);
+            game.Wait(0.5f);
+
             Vector3 spot = guard.transform.position;
             int before = PlayerLoop.All<EnemyProjectile>().Count();
             Run(game, "aim Viking Guard");
@@ -219,6 +254,9 @@ namespace ChainmailAndLead.Tests
             AudioSource own = player.transform.Find("Player Audio").GetComponent<AudioSource>();
             game.Wait(1f);
             Assert.False(own.isPlaying);
+            Run(game, "press Player/Dodge");
+            Assert.True(own.isPlaying, "roll");
+            game.Wait(1f);
             Run(game, "press Player/Reload");
             Assert.True(own.isPlaying, "reload");
             game.Wait(2.5f);
@@ -230,6 +268,17 @@ namespace ChainmailAndLead.Tests
             game.Wait(0.5f);
             VoiceBank bank = One<VoiceBank>();
             PointBattle battle = One<PointBattle>();
+            // A shot that lands is confirmed on his own source.
+            bool confirmed = false;
+            player.GetComponent<PlayerWeapon>().Hit += c => confirmed |= own.isPlaying;
+            Run(game, "hold Player/Aim 1 0");
+            game.Wait(0.5f);
+            Assert.False(own.isPlaying);
+            Run(game, "aim Viking Spearman");
+            Run(game, "press Player/Attack");
+            game.Wait(0.3f);
+            Run(game, "hold Player/Aim 0 0");
+            Assert.True(confirmed, "hit confirm");
             foreach (Enemy man in battle.InScene.Take(10).ToList()) man.Health.TakeDamage(10000f);
             game.Step();
             Assert.Contains(bank.GetComponentsInChildren<AudioSource>(), s => s.isPlaying && s.clip != null && s.clip.name.StartsWith("death cry"));
@@ -243,6 +292,28 @@ namespace ChainmailAndLead.Tests
                 charge = bank.transform.Find("Crowd").GetComponent<AudioSource>() is AudioSource crowd && crowd.isPlaying && crowd.clip.name.StartsWith("charge crowd");
             }
             Assert.True(charge, "the charge's crowd");
+
+            // The hill throwers' volley is cried at the hill (their march cut short here).
+            bool Heard(Vector3 at, string clip) => bank.GetComponentsInChildren<AudioSource>().Any(s => s.isPlaying && s.transform.position == at && s.clip.name.StartsWith(clip));
+            bool cried = false;
+            battle.VolleyWarned += at => cried |= Heard(at, "battle cry");
+            game.Assets.HillThrowers.marchTimeout = 0f;
+            Teleport(Wiring.Get<Vector3>(battle.Throwers, "hill") + new Vector3(-25f, 0f, -5f));
+            for (int i = 0; i < 5 * 60 && !cried; i++) game.Step();
+            Assert.True(cried, "the volley cry");
+
+            // A leader slain blows the news horn at the listener; the point broken, a horn and a shout there.
+            Transform horn = bank.transform.Find("Horn");
+            game.Wait(3f);
+            battle.Leader(0).Health.TakeDamage(100000f);
+            game.Step();
+            Assert.True(horn.GetComponent<AudioSource>().isPlaying && horn.position == Camera.main.transform.position, "the news horn");
+            bool broken = false;
+            battle.PointBroken += at => broken = Heard(at, "war horn") && Heard(at, "battle cry");
+            game.Wait(1f);
+            battle.Leader(1).Health.TakeDamage(100000f);
+            game.Step();
+            Assert.True(broken, "a horn and a shout where the point broke");
         }
 
         // The world's dressing: the far crowds show at the start and give way to the near ones
@@ -270,6 +341,7 @@ namespace ChainmailAndLead.Tests
             var men = PlayerLoop.All<Enemy>().Cast<Component>().Concat(PlayerLoop.All<Ally>()).ToList();
             Assert.NotEmpty(men);
             Assert.All(men, m => Assert.Single(m.GetComponentsInChildren<Animator>()));
+            Assert.All(PlayerLoop.All<Flag>(), f => Assert.Equal(55, f.GetComponent<MeshFilter>().sharedMesh.vertices.Length)); // 10 x 4 cells
         }
     }
 }
