@@ -250,7 +250,7 @@ namespace ChainmailAndLead.Host
             Skirmisher.projectilePrefab = ThrowingAxe;
             Skirmisher.volleyThrower = true;
             Skirmisher.attackDamage = 15f;
-            Skirmisher.attackRange = 25f;
+            Skirmisher.attackRange = 9f;   // stops within 7.2 m of his mark: inside the squad's arriveWithin
 
             // The captains of the camps and the leaders of the companies: only the player kills them.
             Ulf = Captain("Ulf the Raider", 400f, 4f);
