@@ -41,7 +41,7 @@ namespace UnityEngine
             get
             {
                 if (store == null)
-                    store = File.Exists(file) ? JsonSerializer.Deserialize<Store>(File.ReadAllText(file)) ?? new Store() : new Store();
+                    store = File.Exists(file) && new FileInfo(file).Length > 0 ? JsonSerializer.Deserialize<Store>(File.ReadAllText(file)) ?? new Store() : new Store();
                 return store;
             }
         }

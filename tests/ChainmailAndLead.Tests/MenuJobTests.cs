@@ -13,7 +13,7 @@ namespace ChainmailAndLead.Tests
     // The menus, settings, pause, end of run and tiers, played through the host's scenes.
     public class MenuJobTests : IDisposable
     {
-        readonly string prefs = Path.Combine(Path.GetTempPath(), "menu-job-" + Guid.NewGuid().ToString("N") + ".json");
+        readonly string prefs = Path.GetTempFileName(); // new and empty, as a first run's may be
 
         public void Dispose()
         {

@@ -63,6 +63,16 @@ namespace ChainmailAndLead.Tests
             return best;
         }
 
+        // Three Vikings brought round him, close.
+        static void Crowd(Transform player)
+        {
+            for (int i = 0; i < 3; i++)
+            {
+                Enemy viking = Nearest(player.position, e => Vector3.Distance(e.transform.position, player.position) > 3f);
+                viking.transform.position = player.position + Quaternion.Euler(0f, i * 120f, 0f) * Vector3.forward * 1.3f;
+            }
+        }
+
         // The player set down this far before the man, facing him, and the man facing back.
         static void Before(Transform player, Transform man, float distance)
         {
@@ -193,11 +203,7 @@ namespace ChainmailAndLead.Tests
 
             // Three Vikings pressing close: the view rises over them and comes nearer.
             float height = view.transform.position.y - player.position.y;
-            for (int i = 0; i < 3; i++)
-            {
-                Enemy viking = Nearest(player.position, e => Vector3.Distance(e.transform.position, player.position) > 3f);
-                viking.transform.position = player.position + Quaternion.Euler(0f, i * 120f, 0f) * Vector3.forward * 1.3f;
-            }
+            Crowd(player);
             game.Wait(1.2f);
             Assert.True(Get<float>(view, "crowdBlend") > 0.5f);
             Assert.True(view.transform.position.y - player.position.y > height + 0.2f);
@@ -251,6 +257,10 @@ namespace ChainmailAndLead.Tests
             Get<ComebackData>(manager, "comeback").comebackDelay = 1.5f;
             int left = manager.ComebacksLeft;
 
+            // He falls in a crowd of Vikings.
+            Crowd(player);
+            game.Wait(0.3f);
+            Assert.True(Get<CrowdFramingRule>(view, "crowdRule").Active);
             health.TakeDamage(1000f);
             Assert.True(animator.GetBool(Animator.StringToHash("Dead")));
             Assert.False(One<PlayerController>().enabled);
@@ -272,9 +282,10 @@ namespace ChainmailAndLead.Tests
             Assert.True(nearestMan < 6f);
             Assert.Null(Nearest(player.position, e => Vector3.Distance(e.transform.position, player.position) < 15f));
 
-            // The view blends back behind him, facing his way.
+            // The view blends back behind him, facing his way, with no crowd framing carried over.
             game.Wait(0.7f);
             Assert.Equal(player.eulerAngles.y, view.transform.eulerAngles.y, 0);
+            Assert.Equal(0f, Get<float>(view, "crowdBlend"));
 
             // No comebacks left: the next death ends the run.
             Get<ComebackData>(manager, "comeback").comebacks = manager.Deaths;

@@ -152,6 +152,8 @@ namespace ChainmailAndLead
             recoilDebt = 0f;
             kick.Clear();
             punch.Clear();
+            crowdRule.Reset();
+            crowdTimer = 0f;
             crowdBlend = 0f;
             crowdVelocity = 0f;
             outReach = 1f;
