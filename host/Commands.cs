@@ -204,17 +204,13 @@ namespace ChainmailAndLead.Host
 
         static T Element<T>(Game game, string name) where T : VisualElement
         {
-            T found = null;
             foreach (UIDocument document in PlayerLoop.All<UIDocument>())
             {
                 if (!document.enabled) continue;
                 T element = document.rootVisualElement.Q<T>(name);
-                if (element == null) continue;
-                if (Shown(element)) return element;
-                found = found ?? element;
+                if (element != null && Shown(element)) return element;
             }
-            if (found == null) throw new CommandException("no " + typeof(T).Name.ToLowerInvariant() + " '" + name + "' on screen");
-            return found;
+            throw new CommandException("no " + typeof(T).Name.ToLowerInvariant() + " '" + name + "' on screen");
         }
 
         static bool Shown(VisualElement element)

@@ -38,9 +38,9 @@ namespace ChainmailAndLead.Host
             this.output = output ?? Console.Out;
         }
 
-        // A fresh start of the program: the prefs file, the assets, the build settings, the input
-        // at rest, the subsystems' hooks.
-        public void Boot(string prefsPath = null)
+        // A fresh start of the program: the prefs file, the assets (without the battle's, the stage
+        // is the camps alone), the build settings, the input at rest, the subsystems' hooks.
+        public void Boot(string prefsPath = null, bool battle = true)
         {
             current = this;
             if (prefsPath != null) PlayerPrefs.path = prefsPath;
@@ -53,6 +53,7 @@ namespace ChainmailAndLead.Host
             }
 
             Assets = new Library();
+            if (!battle) Assets.Battle = null;
             SceneManager.sceneNames = BuildScenes;
             SceneManager.builder = Build;
             if (!quitHooked)

@@ -3,22 +3,24 @@ using System.IO;
 
 namespace ChainmailAndLead.Host
 {
-    // dotnet run --project host -- [--prefs PATH] [--scene NAME] [script]
+    // dotnet run --project host -- [--prefs PATH] [--scene NAME] [--camps-only] [script]
     // Reads the commands from the script, or from standard input, and plays them.
     public static class Program
     {
         public static int Main(string[] args)
         {
             string prefs = null, scene = MenuScene.Name, script = null;
+            bool battle = true;
             for (int i = 0; i < args.Length; i++)
             {
                 switch (args[i])
                 {
                     case "--prefs" when i + 1 < args.Length: prefs = args[++i]; break;
                     case "--scene" when i + 1 < args.Length: scene = args[++i]; break;
+                    case "--camps-only": battle = false; break;
                     case "--help":
                     case "-h":
-                        Console.WriteLine("usage: Host [--prefs PATH] [--scene NAME] [script]   (scenes: " + string.Join(", ", Game.BuildScenes) + ")");
+                        Console.WriteLine("usage: Host [--prefs PATH] [--scene NAME] [--camps-only] [script]   (scenes: " + string.Join(", ", Game.BuildScenes) + ")");
                         return 0;
                     default:
                         if (args[i].StartsWith("--") || script != null)
@@ -42,7 +44,7 @@ namespace ChainmailAndLead.Host
             }
 
             var game = new Game();
-            game.Boot(prefs);
+            game.Boot(prefs, battle);
             game.Load(scene);
             using (TextReader input = script != null ? new StreamReader(script) : Console.In)
                 game.RunScript(input);

@@ -143,7 +143,6 @@ namespace UnityEngine.AI
         public bool updateRotation { get; set; } = true;
         // Kept: the stand-in's agents do not steer round one another.
         public int avoidancePriority { get; set; } = 50;
-        public bool isStopped { get; set; }
         public Vector3 velocity { get; set; }
 
         readonly NavMeshPath path = new NavMeshPath();
@@ -227,7 +226,7 @@ namespace UnityEngine.AI
             }
             Vector3 desired = Vector3.zero, to = Vector3.zero;
             Vector3[] c = path.cornerList;
-            bool walking = hasPath && !isStopped;
+            bool walking = hasPath;
             if (walking)
             {
                 to = c[corner] - pos;

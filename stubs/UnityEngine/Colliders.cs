@@ -293,7 +293,6 @@ namespace UnityEngine
 
         public bool isGrounded { get; private set; }
         public Vector3 velocity { get; private set; }
-        public CollisionFlags collisionFlags { get; private set; }
 
         internal override void Segment(out Vector3 a, out Vector3 b, out float r)
         {
@@ -347,7 +346,6 @@ namespace UnityEngine
             t.position = pos;
             velocity = Time.deltaTime > 0f ? (pos - start) / Time.deltaTime : Vector3.zero;
             isGrounded = (flags & CollisionFlags.Below) != 0;
-            collisionFlags = flags;
             return flags;
         }
 

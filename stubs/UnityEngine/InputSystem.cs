@@ -10,8 +10,6 @@ using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem
 {
-    public enum InputActionType { Value, Button, PassThrough }
-
     public static class InputSystem
     {
         private static InputActionAsset loaded;
@@ -65,12 +63,9 @@ namespace UnityEngine.InputSystem
                 asset.name = Text(root, "name");
                 foreach (var m in root.GetProperty("maps").EnumerateArray())
                 {
-                    var map = new InputActionMap(Text(m, "name"), Text(m, "id"), asset);
+                    var map = new InputActionMap(Text(m, "name"));
                     foreach (var a in m.GetProperty("actions").EnumerateArray())
-                    {
-                        Enum.TryParse(Text(a, "type"), out InputActionType type);
-                        map.list.Add(new InputAction(Text(a, "name"), Text(a, "id"), type, Text(a, "expectedControlType"), map));
-                    }
+                        map.list.Add(new InputAction(Text(a, "name"), Text(a, "expectedControlType"), map));
                     asset.maps.Add(map);
                 }
             }
@@ -82,28 +77,27 @@ namespace UnityEngine.InputSystem
         public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false)
         {
             foreach (var map in maps)
-                if (Is(map.name, map.id, nameOrId)) return map;
+                if (Is(map.name, nameOrId)) return map;
             if (throwIfNotFound) throw new ArgumentException($"Cannot find action map '{nameOrId}' in '{name}'", nameof(nameOrId));
             return null;
         }
 
-        // "Map/Action", or an action's name or id in any map.
+        // "Map/Action", or an action's name in any map (ids are not kept).
         public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
         {
             int slash = actionNameOrId.IndexOf('/');
             foreach (var map in maps)
             {
-                if (slash >= 0 && !Is(map.name, map.id, actionNameOrId.Substring(0, slash))) continue;
+                if (slash >= 0 && !Is(map.name, actionNameOrId.Substring(0, slash))) continue;
                 foreach (var action in map.list)
-                    if (Is(action.name, action.id, slash >= 0 ? actionNameOrId.Substring(slash + 1) : actionNameOrId))
+                    if (Is(action.name, slash >= 0 ? actionNameOrId.Substring(slash + 1) : actionNameOrId))
                         return action;
             }
             if (throwIfNotFound) throw new ArgumentException($"No action '{actionNameOrId}' in '{name}'", nameof(actionNameOrId));
             return null;
         }
 
-        internal static bool Is(string name, string id, string wanted)
-            => string.Equals(name, wanted, StringComparison.OrdinalIgnoreCase) || (id != null && id == wanted.Trim('{', '}'));
+        private static bool Is(string name, string wanted) => string.Equals(name, wanted, StringComparison.OrdinalIgnoreCase);
     }
 
     public sealed class InputActionMap
@@ -111,17 +105,10 @@ namespace UnityEngine.InputSystem
         internal readonly List<InputAction> list = new List<InputAction>();
 
         public string name { get; }
-        public string id { get; }
-        public InputActionAsset asset { get; }
         public IReadOnlyList<InputAction> actions => list;
         public bool enabled { get; private set; } = true;
 
-        internal InputActionMap(string name, string id, InputActionAsset asset)
-        {
-            this.name = name;
-            this.id = id;
-            this.asset = asset;
-        }
+        internal InputActionMap(string name) => this.name = name;
 
         public void Enable() => enabled = true;
         public void Disable() => enabled = false;
@@ -133,17 +120,13 @@ namespace UnityEngine.InputSystem
         private bool pressed, tapped;
 
         public string name { get; }
-        public string id { get; }
-        public InputActionType type { get; }
         public string expectedControlType { get; }
         public InputActionMap actionMap { get; }
         public bool enabled => actionMap.enabled;
 
-        internal InputAction(string name, string id, InputActionType type, string expectedControlType, InputActionMap map)
+        internal InputAction(string name, string expectedControlType, InputActionMap map)
         {
             this.name = name;
-            this.id = id;
-            this.type = type;
             this.expectedControlType = expectedControlType;
             actionMap = map;
         }

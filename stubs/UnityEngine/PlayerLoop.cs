@@ -2,6 +2,7 @@
 // OnDisable, OnDestroy), runs coroutines, carries out Destroy at the frame's end. The host steps it.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 
@@ -87,9 +88,10 @@ namespace UnityEngine
             }
         }
 
+        // An object's components wake by their DefaultExecutionOrder, as Unity's do.
         internal static void Activate(GameObject go)
         {
-            foreach (var c in go.components.ToArray())
+            foreach (var c in go.components.OrderBy(c => c.order).ToArray())
                 if (!c.destroyed && go.activeInHierarchy) Awaken(c);
             foreach (var child in go.transform.children.ToArray())
                 if (child.gameObject.activeSelf) Activate(child.gameObject);

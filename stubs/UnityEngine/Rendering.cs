@@ -54,7 +54,6 @@ namespace UnityEngine
         public Vector2[] uv { get; set; } = new Vector2[0];
         public int[] triangles { get; set; } = new int[0];
         public Bounds bounds { get; set; }
-        public bool isReadable { get; private set; } = true;
 
         public void RecalculateBounds()
         {
@@ -80,10 +79,8 @@ namespace UnityEngine
             normals = sum;
         }
 
-        public void UploadMeshData(bool markNoLongerReadable)
-        {
-            if (markNoLongerReadable) isReadable = false;
-        }
+        // No GPU copy to make: the mesh stays as it is.
+        public void UploadMeshData(bool markNoLongerReadable) { }
     }
 
     public class MeshFilter : Component

@@ -27,7 +27,6 @@ namespace UnityEngine.UIElements
 
     public class ChangeEvent<T> : EventBase<ChangeEvent<T>>
     {
-        public T previousValue { get; internal set; }
         public T newValue { get; internal set; }
     }
 
@@ -271,7 +270,7 @@ namespace UnityEngine.UIElements
                 var previous = rawValue;
                 SetValueWithoutNotify(value);
                 if (EqualityComparer<TValueType>.Default.Equals(previous, rawValue)) return;
-                Send(new ChangeEvent<TValueType> { previousValue = previous, newValue = rawValue });
+                Send(new ChangeEvent<TValueType> { newValue = rawValue });
             }
         }
 

@@ -16,9 +16,8 @@ namespace ChainmailAndLead.Tests
         {
             PlayerLoop.DestroyAll();
             var game = new Game(new StringWriter());
-            game.Boot(Path.Combine(Path.GetTempPath(), "camphud-test-" + Guid.NewGuid().ToString("N") + ".json"));
+            game.Boot(Path.Combine(Path.GetTempPath(), "camphud-test-" + Guid.NewGuid().ToString("N") + ".json"), battle);
             UnityEngine.Random.InitState(1066); // the same run each time
-            if (!battle) game.Assets.Battle = null;
             setup?.Invoke(game.Assets);
             game.Load(StageScene.Name);
             return game;
@@ -144,6 +143,7 @@ namespace ChainmailAndLead.Tests
             Game game = Stage(false, a =>
             {
                 a.Grenades.killsPerGrenade = 2;
+                a.Grenades.refundCap = 3;
                 PlayerPrefs.SetInt(StageDirector.SelectedTierKey, 2);
             });
             game.Step();
@@ -175,14 +175,31 @@ namespace ChainmailAndLead.Tests
 
             // Two kills in a camp: the KO count, and a grenade back.
             Camp raiders = CampNamed("Raiders' Camp");
+            Vector3 start = Live<PlayerController>().transform.position;
             Put(60f, 80f);
             Assert.True(StepUntil(game, () => raiders.ActiveCount > 0, 0.5f));
-            foreach (Enemy man in PlayerLoop.All<Enemy>())
-                if (man.Data != raiders.Troops.captain && Live<StageDirector>().Kills < 2) man.Health.TakeDamage(1e6f);
-            game.Step();
+            void KillTo(int kills)
+            {
+                foreach (Enemy man in PlayerLoop.All<Enemy>())
+                    if (man.Data != raiders.Troops.captain && Live<StageDirector>().Kills < kills) man.Health.TakeDamage(1e6f);
+                game.Step();
+            }
+            KillTo(2);
             Assert.Equal("2", Line(game, "HUD/koLabel"));
             Assert.Equal("x3", Line(game, "HUD/grenadeLabel"));
             Assert.Equal("+1 GRENADE", Line(game, "HUD/noticeLabel"));
+
+            // Two more at the cap buy nothing, not even for later: after a throw (away from the
+            // camp), the next kill brings none back.
+            KillTo(4);
+            Put(start.x, start.z);
+            Assert.True(game.Run("press Player/Throw"));
+            game.Wait(3f);
+            Put(60f, 80f);
+            Assert.True(StepUntil(game, () => raiders.ActiveCount > 0, 0.5f));
+            KillTo(5);
+            Assert.Equal("5", Line(game, "HUD/koLabel"));
+            Assert.Equal("x2", Line(game, "HUD/grenadeLabel"));
 
             // Fallen, he comes back with the reinforcements, and is told how many are left.
             Live<PlayerController>().GetComponent<Health>().TakeDamage(1e6f);

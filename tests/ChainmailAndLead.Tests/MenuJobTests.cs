@@ -50,7 +50,7 @@ namespace ChainmailAndLead.Tests
             Game game = Start("MainMenu");
             Run(game, "click settingsButton");
             Assert.True(Shown(game, "Main Menu/volumeSlider"));
-            Assert.False(Shown(game, "Main Menu/playButton"));
+            Assert.False(Shown(game, "Main Menu/playButton") || game.Run("click playButton"));
             Run(game, "click backButton");
             Assert.False(Shown(game, "Main Menu/volumeSlider"));
             Run(game, "click playButton");
@@ -142,6 +142,7 @@ namespace ChainmailAndLead.Tests
                 host.WaitForExit();
             }
             File.Delete(script);
+            Assert.Contains("scene MainMenu", next);
             Assert.Contains("Main Menu/volumeSlider: Volume 0.50", next);
             Assert.Contains("Main Menu/sensitivitySlider: Mouse sensitivity 2.00", next);
             Assert.Contains("Main Menu/qualityToggle: High quality [x]", next);
@@ -175,7 +176,7 @@ namespace ChainmailAndLead.Tests
             Assert.True(manager.IsPaused && Shown(game, "Pause Menu/resumeButton"));
 
             Run(game, "click resumeButton");
-            Assert.False(manager.IsPaused || Shown(game, "Pause Menu/resumeButton"));
+            Assert.False(manager.IsPaused || Shown(game, "Pause Menu/resumeButton") || game.Run("click menuButton"));
             Assert.Equal(1f, Time.timeScale);
             Assert.True(playerMap.enabled);
             Assert.Equal(CursorLockMode.Locked, Cursor.lockState);

@@ -549,6 +549,7 @@ namespace ChainmailAndLead.Tests
             int shieldsBroken = 0;
             bool markerShown = false;
             Vector3 centre = Vector3.zero;
+            float burst = 0f;
             var standing = new List<Enemy>();
             grenades.ShieldBroken += owner =>
             {
@@ -558,12 +559,16 @@ namespace ChainmailAndLead.Tests
             grenades.Exploded += (at, radius) =>
             {
                 centre = at;
+                burst = Time.time;
                 foreach (var enemy in PlayerLoop.All<Enemy>())
                     if (!enemy.Health.IsDead) standing.Add(enemy);
             };
 
             game.Run("aim " + Hands.Name(viking));
+            int held = grenades.Count;
             game.Run("press Player/Throw");
+            float thrownAt = Time.time;
+            Assert.Equal(held - 1, grenades.Count);
             Grenade grenade = One<Grenade>();
             bool bounced = false;
             float fall = 0f;
@@ -575,6 +580,7 @@ namespace ChainmailAndLead.Tests
                 fall = rise;
             }
             Assert.True(bounced);
+            Assert.InRange(burst - thrownAt, 1.45f, 1.55f);
             Assert.NotEmpty(standing);
             Assert.True(Get<float>(view, "shake") > 0f);
             Assert.True(Get<Volume>(daze, "pulseVolume").weight > 0f || Playing("ear whine"), "blast at " + Vector3.Distance(centre, grenades.transform.position));

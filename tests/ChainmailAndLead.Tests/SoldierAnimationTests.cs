@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using ChainmailAndLead;
+using ChainmailAndLead.Host;
 using UnityEngine;
 using Xunit;
 
@@ -14,14 +16,13 @@ namespace ChainmailAndLead.Tests
 
         static int State(Enemy man) => man.GetComponentInChildren<Animator>().GetCurrentAnimatorStateInfo(0).shortNameHash;
 
-        // A Viking prefab as a scene holds one (the man, his model with its animator), his data and
-        // the spawner whose pool he comes from and goes back to.
+        // A Viking prefab as a scene holds one (the man, his model with its animator, handed to his
+        // body by RandomAppearance), his data and the spawner whose pool he comes from and goes back to.
         static EnemySpawner Camp(out EnemyData data, out Avatar avatar)
         {
             var prefab = new GameObject("Viking");
             PlayerLoop.MarkAsset(prefab);
             Enemy man = prefab.AddComponent<Enemy>();
-            prefab.AddComponent<SoldierAnimation>();
             var model = new GameObject("Model");
             model.transform.SetParent(prefab.transform, false);
             var animator = model.AddComponent<Animator>();
@@ -41,6 +42,7 @@ namespace ChainmailAndLead.Tests
                     Parameter("DeathLift", AnimatorControllerParameterType.Float),
                 },
             };
+            Wiring.Set(prefab.AddComponent<RandomAppearance>(), "models", new[] { animator });
             data = ScriptableObject.CreateInstance<EnemyData>();
             data.prefab = man;
             data.deathLifts = ScriptableObject.CreateInstance<DeathLiftData>();
@@ -77,7 +79,13 @@ namespace ChainmailAndLead.Tests
         {
             PlayerLoop.DestroyAll();
             EnemySpawner spawner = Camp(out EnemyData data, out _);
+            // He wakes with the body RandomAppearance hands him, before his own OnEnable wants it.
+            var log = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(log);
             Enemy man = spawner.Spawn(data, Vector3.zero, Quaternion.identity, _ => { });
+            Console.SetOut(console);
+            Assert.Equal("", log.ToString());
             Animator body = man.GetComponentInChildren<Animator>();
             Frames(1);
 

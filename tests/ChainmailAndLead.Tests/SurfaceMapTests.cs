@@ -90,39 +90,17 @@ namespace ChainmailAndLead.Tests
             Assert.Equal((0, 7, 0), (puffs.emitted, chips.emitted, drops.emitted));
             effects.HitWorld(ground, new Vector3(25f, 0f, 50f), Vector3.up, Vector3.down);
             Assert.Equal((5, 7, 0), (puffs.emitted, chips.emitted, drops.emitted));
+            // Off the terrain, or on anything else, is dirt.
+            effects.HitWorld(ground, new Vector3(175f, 0f, 80f), Vector3.up, Vector3.down);
+            effects.HitWorld(new GameObject("Wall").AddComponent<BoxCollider>(), new Vector3(75f, 0f, 80f), Vector3.up, Vector3.down);
+            Assert.Equal((15, 7, 0), (puffs.emitted, chips.emitted, drops.emitted));
 
-            // Under the water: the splash is where the shot crossed the level.
+            // Under the water: the splash is where the shot crossed the level; a flat shot's straight above.
             effects.HitWorld(ground, new Vector3(50f, -2f, 50f), Vector3.up, new Vector3(0.6f, -0.8f, 0f));
-            Assert.Equal((5, 7, 3), (puffs.emitted, chips.emitted, drops.emitted));
+            Assert.Equal((15, 7, 3), (puffs.emitted, chips.emitted, drops.emitted));
             Assert.True((drops.transform.position - new Vector3(49.25f, -1f, 50f)).magnitude < 1e-4f);
-        }
-
-        [Fact]
-        public void LayersCountAsTheSurfaceListingThemAndTheRestAsDirt()
-        {
-            PlayerLoop.DestroyAll();
-            TerrainCollider ground = Ground();
-            var surfaces = new[] { null, Surface(SurfaceKind.Stone, rock), Surface(SurfaceKind.Wood, planks), null };
-            SurfaceMap map = SurfaceMap.Build(Terrain.activeTerrains, surfaces, -5f);
-
-            Assert.Equal(SurfaceKind.Dirt, map.Classify(ground, new Vector3(25f, 0f, 50f)));
-            Assert.Equal(SurfaceKind.Stone, map.Classify(ground, new Vector3(75f, 0f, 80f)));
-            Assert.Equal(SurfaceKind.Wood, map.Classify(ground, new Vector3(75f, 0f, 20f)));
-            // Off the terrain, or on anything else, is Dirt; under the water level is Water.
-            Assert.Equal(SurfaceKind.Dirt, map.Classify(ground, new Vector3(175f, 0f, 80f)));
-            Assert.Equal(SurfaceKind.Dirt, map.Classify(new GameObject("Wall").AddComponent<BoxCollider>(), new Vector3(75f, 0f, 80f)));
-            Assert.Equal(SurfaceKind.Water, map.Classify(ground, new Vector3(75f, -6f, 80f)));
-        }
-
-        [Fact]
-        public void TheWaterPointIsWhereTheShotCrossedTheLevel()
-        {
-            Vector3 down = new Vector3(3f, -4f, 0f).normalized;
-            Vector3 crossed = SurfaceMap.WaterSurfacePoint(new Vector3(0f, -1f, 0f), down, 1f);
-            Assert.True((crossed - new Vector3(-1.5f, 1f, 0f)).magnitude < 1e-5f);
-            // A flat shot comes up straight; a point above the water is its own.
-            Assert.Equal(new Vector3(0f, 1f, 0f), SurfaceMap.WaterSurfacePoint(new Vector3(0f, -1f, 0f), Vector3.right, 1f));
-            Assert.Equal(new Vector3(0f, 2f, 0f), SurfaceMap.WaterSurfacePoint(new Vector3(0f, 2f, 0f), down, 1f));
+            effects.HitWorld(ground, new Vector3(50f, -2f, 50f), Vector3.up, Vector3.right);
+            Assert.Equal(new Vector3(50f, -1f, 50f), drops.transform.position);
         }
     }
 }

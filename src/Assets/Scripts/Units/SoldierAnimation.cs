@@ -46,9 +46,6 @@ namespace ChainmailAndLead
             enemy = GetComponent<Enemy>();
             ally = GetComponent<Ally>();
             body = enemy != null ? (ISoldierBody)enemy : ally;
-            // A man with one body and no RandomAppearance takes the one he has.
-            if (animator == null)
-                SetAnimator(GetComponentInChildren<Animator>());
             body.SwingStarted += HandleSwing;
             body.Killed += HandleKilled;
             if (enemy == null)
