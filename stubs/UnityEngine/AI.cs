@@ -226,8 +226,7 @@ namespace UnityEngine.AI
             }
             Vector3 desired = Vector3.zero, to = Vector3.zero;
             Vector3[] c = path.cornerList;
-            bool walking = hasPath;
-            if (walking)
+            if (hasPath)
             {
                 to = c[corner] - pos;
                 to.y = 0f;
@@ -244,7 +243,7 @@ namespace UnityEngine.AI
             v.y = 0f;
             velocity = Vector3.MoveTowards(v, desired, acceleration * dt);
             Vector3 step = velocity * dt;
-            if (walking && step.sqrMagnitude >= to.sqrMagnitude)
+            if (hasPath && step.sqrMagnitude >= to.sqrMagnitude)
             {
                 if (corner == c.Length - 1) step = to;
                 else corner++;
