@@ -116,7 +116,7 @@ namespace ChainmailAndLead.Host
             ground.AddComponent<TerrainCollider>().terrainData = data;
 
             GameObject sun = scene.Root("Directional Light", new Vector3(0f, 50f, 0f), 30f);
-            sun.AddComponent<Light>();
+            sun.AddComponent<Light>().type = LightType.Directional;
         }
 
         // ---- the player and the camera ---------------------------------------------------------

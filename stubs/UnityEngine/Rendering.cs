@@ -120,8 +120,11 @@ namespace UnityEngine
         public void SetBuffer(string name, GraphicsBuffer value) => buffers[name] = value;
     }
 
+    public enum LightType { Spot, Directional, Point }
+
     public class Light : Behaviour
     {
+        public LightType type { get; set; } = LightType.Point;
         public float intensity { get; set; } = 1f;
     }
 

@@ -70,7 +70,7 @@ namespace ChainmailAndLead
         /// </summary>
         public bool Hit(float closeness)
         {
-            if (closeness <= 0f || closeness < Mathf.Max(Pulse, Ring)) return false;
+            if (closeness <= 0f || closeness < Mathf.Max(Pulse, Ring) || (time < data.ringAttack && closeness < ringStrength)) return false;
 
             pulseStrength = closeness;
             ringStrength = closeness;

@@ -17,12 +17,14 @@ namespace ChainmailAndLead
         EnemySpawner spawner;
         System.Action<Enemy> onDied;
         int alive;
+        Enemy[] wall;
         float nextSpawnAt;
 
         void Start()
         {
             spawner = director.Spawner;
             onDied = HandleDied;
+            wall = new Enemy[count];
             Vector3 spot = Ground(transform.position);
 
             // Headroom for replacements that arrive before an old body has sunk away.
@@ -37,15 +39,18 @@ namespace ChainmailAndLead
             if (alive >= count || Time.time < nextSpawnAt) return;
             if (!spawner.CanComeUp(enemy)) return;
 
-            Vector3 side = transform.right * ((alive - (count - 1) * 0.5f) * spacing);
+            int slot = System.Array.IndexOf(wall, null);
+            Vector3 side = transform.right * ((slot - (count - 1) * 0.5f) * spacing);
             var spawned = spawner.Spawn(enemy, Ground(transform.position + side),
                 Quaternion.LookRotation(-transform.forward), onDied);
             if (spawned != null) alive++;
+            wall[slot] = spawned;
         }
 
         void HandleDied(Enemy dead)
         {
             alive--;
+            wall[System.Array.IndexOf(wall, dead)] = null;
             nextSpawnAt = Time.time + respawnDelay;
         }
 

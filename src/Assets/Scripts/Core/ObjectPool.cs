@@ -46,8 +46,9 @@ namespace ChainmailAndLead
 
             room = count;
             var larger = new Stack<T>(count);
-            while (inactive.Count > 0)
-                larger.Push(inactive.Pop());
+            T[] parked = inactive.ToArray();
+            for (int i = parked.Length - 1; i >= 0; i--)
+                larger.Push(parked[i]);
             inactive = larger;
         }
 

@@ -27,7 +27,7 @@ namespace ChainmailAndLead
 
         private VisualElement map;
         private VisualElement playerMarker;
-        private Dictionary<Camp, VisualElement> campMarkers;
+        private readonly Dictionary<Camp, VisualElement> campMarkers = new Dictionary<Camp, VisualElement>();
         private VisualElement[] pointMarkers;
         private VisualElement[] leaderMarkers;
         private VisualElement[] vikingMarkers;
@@ -43,7 +43,6 @@ namespace ChainmailAndLead
         private void OnEnable()
         {
             map = GetComponent<UIDocument>().rootVisualElement.Q<VisualElement>("minimap");
-            campMarkers = new Dictionary<Camp, VisualElement>();
             director.CampCleared += HandleCampCleared;
         }
 

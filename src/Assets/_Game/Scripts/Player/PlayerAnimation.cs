@@ -338,7 +338,7 @@ namespace ChainmailAndLead
 
             // The sight's pitch, capped per swing - see spinePitchLimit - and split over the spine by pitchShares.
             float sight = -Mathf.Asin(Mathf.Clamp(forward.y, -1f, 1f)) * Mathf.Rad2Deg;
-            float pitch = Mathf.Min(sight, spinePitchLimit);
+            float pitch = Mathf.Clamp(sight, -spinePitchLimit, spinePitchLimit);
             Quaternion pitchRotation = Quaternion.Slerp(Quaternion.identity, tilt, spineShare);
             for (int i = 0; i < spineBones.Length; i++) spineBones[i].rotation =
                 Quaternion.AngleAxis(pitch * faceTo * pitchShares[i], transform.right) * pitchRotation * spineBones[i].rotation;
@@ -367,7 +367,7 @@ namespace ChainmailAndLead
             }
 
             // The pitch the spine cap left over is taken by the right arm.
-            if (sight > pitch)
+            if (sight != pitch)
             {
                 rightUpperArm.rotation = Quaternion.AngleAxis((sight - pitch) * gunAim, transform.right) * rightUpperArm.rotation;
             }
