@@ -120,7 +120,7 @@ namespace UnityEngine
         public void SetBuffer(string name, GraphicsBuffer value) => buffers[name] = value;
     }
 
-    public enum LightType { Spot, Directional, Point }
+    public enum LightType { Directional, Point }
 
     public class Light : Behaviour
     {
