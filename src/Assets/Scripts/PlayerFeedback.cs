@@ -25,7 +25,7 @@ namespace ChainmailAndLead
         [SerializeField] private AudioClip hurtSound;
         [SerializeField] private AudioClip rollSound;
 
-        [Header("Hit confirm (R-B): one at random of each; none: silent")]
+        [Header("Hit confirm: one at random of each; none: silent")]
         [SerializeField] private AudioClip[] hitConfirmSounds;
         [SerializeField] private AudioClip[] headshotConfirmSounds;
         [SerializeField] private AudioClip[] armourConfirmSounds;

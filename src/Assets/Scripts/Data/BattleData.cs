@@ -48,7 +48,7 @@ namespace ChainmailAndLead
         [Min(0)] public int raidSize;
         public VillageData village;
 
-        [Header("HD5: heavy Vikings")]
+        [Header("Heavy Vikings")]
         public EnemyData raidHeavy;
         [Min(1)] public int englishCount = 150;
         [Min(1)] public int squadSize = 8;
@@ -81,7 +81,7 @@ namespace ChainmailAndLead
         public float meleeRadius = 7f;
         public float meleeDepth = 14f;
 
-        [Header("F2: what the player's fighting shows on screen")]
+        [Header("What the player's fighting shows on screen")]
         public float newsSeconds = 3f;
         public string brokenNews = "{0} BROKEN";
         public string relievedNews = "ENGLISH RELIEVED";
@@ -92,7 +92,7 @@ namespace ChainmailAndLead
         public float bossBarNear = 60f;
         public float bossBarHurtSeconds = 10f;
 
-        [Header("HD4: the war happens in front of the player")]
+        [Header("The war happens in front of the player")]
         [Min(0f)] public float frontRange = 60f;
         [Range(0f, 1f)] public float raidBrawlShare = 0.5f;
         [Min(1f)] public float raidBrawlRepick = 10f;
@@ -103,7 +103,7 @@ namespace ChainmailAndLead
         [Min(0.1f)] public float frontEvery = 1f;
         [Min(1)] public int frontPerStep = 25;
 
-        [Header("PB1: no running off with his back to the player")]
+        [Header("No running off with his back to the player")]
         [Min(0f)] public float turnOnPlayerWithin = 30f;
         [Min(0f)] public float turnOnPlayerMargin = 2f;
         [Min(1)] public int raidHeavyMinWave = 6;

@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace ChainmailAndLead
 {
-    [CreateAssetMenuAttribute(menuName = "Chainmail & Lead/Blast Daze Data")]
+    [CreateAssetMenu(menuName = "Chainmail & Lead/Blast Daze Data")]
     public class BlastDazeData : ScriptableObject
     {
         [Header("Reach")]

@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace ChainmailAndLead
 {
-    [CreateAssetMenuAttribute(menuName = "Chainmail & Lead/Camp Data")]
+    [CreateAssetMenu(menuName = "Chainmail & Lead/Camp Data")]
     public class CampData : ScriptableObject
     {
         [System.Serializable]

@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace ChainmailAndLead
 {
-    [CreateAssetMenuAttribute(menuName = "Chainmail & Lead/Comeback Data")]
+    [CreateAssetMenu(menuName = "Chainmail & Lead/Comeback Data")]
     public class ComebackData : ScriptableObject
     {
         [Header("Lives")]

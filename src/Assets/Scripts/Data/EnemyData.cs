@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace ChainmailAndLead
 {
-    [CreateAssetMenuAttribute(menuName = "Chainmail & Lead/Enemy Data")]
+    [CreateAssetMenu(menuName = "Chainmail & Lead/Enemy Data")]
     public class EnemyData : ScriptableObject
     {
         public string displayName;
@@ -38,7 +38,7 @@ namespace ChainmailAndLead
         public float staggerGap;
         public DeathLiftData deathLifts;
 
-        [Header("HD5: a blow that shoves the player (the huscarl; 0: none)")]
+        [Header("A blow that shoves the player (the huscarl; 0: none)")]
         public float shoveDistance;
         public float shoveSeconds = 0.3f;
         public float shoveLock = 0.4f;
@@ -46,7 +46,7 @@ namespace ChainmailAndLead
         [Range(0f, 1f)]
         public float shoveShake = 0.8f;
 
-        [Header("Stagger (Q-GF1 a: a hit of the player's that leaves him standing stops him, and costs him a blow he has begun)")]
+        [Header("Stagger (a hit of the player's that leaves him standing stops him, and costs him a blow he has begun)")]
         public float staggerMin = 0.3f;
         public float staggerMax = 0.6f;
         public float staggerDamage = 100f;

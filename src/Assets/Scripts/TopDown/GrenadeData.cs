@@ -19,18 +19,18 @@ namespace ChainmailAndLead
         public float blastRadius = 8f;
         public float maxDamage = 400f;
 
-        [Header("Bodies thrown (HD3)")]
+        [Header("Bodies thrown")]
         public Vector2 launchHorizontal = new Vector2(4f, 9f);
         public Vector2 launchVertical = new Vector2(4.5f, 8f);
         public float launchGravity = 14f;
         public float launchSpin = 360f;
         public float launchFlightMax = 2.5f;
 
-        [Header("Camera shake (HD3)")]
+        [Header("Camera shake")]
         public float shakeRadius = 15f;
         public float shakeGain = 1.4f;
 
-        [Header("Resupply by kills (HD3)")]
+        [Header("Resupply by kills")]
         [Min(1)] public int killsPerGrenade = 15;
         [Min(1)] public int refundCap = 4;
     }

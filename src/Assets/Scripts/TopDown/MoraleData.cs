@@ -7,7 +7,7 @@ namespace ChainmailAndLead
     /// the thresholds that decide advance, retreat, wavering and rout, and the disorder, rout and
     /// withdrawal that follow.
     /// </summary>
-    [CreateAssetMenuAttribute(menuName = "Chainmail & Lead/Morale Data")]
+    [CreateAssetMenu(menuName = "Chainmail & Lead/Morale Data")]
     public class MoraleData : ScriptableObject
     {
         public bool leaderlessWithdraw;

@@ -19,7 +19,7 @@ namespace ChainmailAndLead
         public float shieldDamage;
         public bool staggersLeaders;
 
-        [Header("Knockback (PB3: a blast throws the Viking it kills along the shot and shoves a shield carrier or Huscarl it leaves standing; 0: none)")]
+        [Header("Knockback (a blast throws the Viking it kills along the shot and shoves a shield carrier or Huscarl it leaves standing; 0: none)")]
         public float knockKillNear;
         public float knockKillFar;
         public float knockLift;
@@ -39,7 +39,7 @@ namespace ChainmailAndLead
         [Header("Pump (a pump-action racks its forend by his left hand after each shot; seconds, metres)")]
         public float pumpStroke;
 
-        [Header("Body recoil (A5: each shot's push through his body, seen only; the aim and the bullets stay on the crosshair)")]
+        [Header("Body recoil (each shot's push through his body, seen only; the aim and the bullets stay on the crosshair)")]
         public float bodyRock;
         public float bodyShoulder;
         public float bodyGunPitch;
@@ -76,7 +76,7 @@ namespace ChainmailAndLead
         public float pumpBackTime = 0.12f;
         public float pumpForwardTime = 0.12f;
 
-        [Header("Kick (R-A: each shot's jolt to the camera, on top of the recoil above and gone again; at the hip)")]
+        [Header("Kick (each shot's jolt to the camera, on top of the recoil above and gone again; at the hip)")]
         public float kickPitch = 0.8f;
         public float kickYaw = 0.2f;
         public float kickRoll = 0.5f;
@@ -85,7 +85,7 @@ namespace ChainmailAndLead
         public float kickReturnTime = 0.15f;
         public float bodyReturnTime = 0.2f;
 
-        [Header("Ready (Q-MX15: carried lowered until he aims or fires; seconds)")]
+        [Header("Ready (carried lowered until he aims or fires; seconds)")]
         public float readyTime = 0.15f;
         public float readyFireTime = 0.15f;
         public float readyHoldTime = 1.5f;
