@@ -273,7 +273,7 @@ namespace ChainmailAndLead
             flight = new CorpseFlight();
             shoveBack = new PlayerShove();
             priority = agent.avoidancePriority;
-            self = new Combatant(transform, health, new AttackSlots(1));
+            self = new Combatant(transform, health, new AttackSlots(Combatant.SoldierAttackers));
             targeting = new Targeting(self);
             colliders = GetComponentsInChildren<Collider>();
             shield = GetComponentInChildren<BulletBlocker>(true);
@@ -439,7 +439,7 @@ namespace ChainmailAndLead
             bool clear = ranged ? !hasTarget || ClearShot(target, distance) : Mathf.Abs(offset.y) < meleeReachHeight;
 
             bool mayStrike = !usesAttackSlot || targeting.UpdateSlot(hasTarget && clear && distance <= data.attackRange);
-            bool stood = agent.velocity.sqrMagnitude < 1f;
+            bool stood = agent.velocity.sqrMagnitude < standingSpeed * standingSpeed;
             bool struck = brain.Tick(hasTarget, distance, clear, Time.deltaTime, mayStrike, stood);
             if (struck || !mayStrike || brain.Current != EnemyBrain.State.Attack || brain.Staggered)
                 swingStarted = false;
@@ -606,8 +606,8 @@ namespace ChainmailAndLead
             if (lookTimer <= 0f)
             {
                 lookTimer = 0.2f;
-                pressing = spawner.Opponents.CountWithin(at, 4f, spawner.Player);
-                alone = spawner.Opponents.CountWithin(at, 12f, spawner.Player) == 0;
+                pressing = spawner.Opponents.CountWithin(at, GuardBrain.PressWithin, spawner.Player);
+                alone = spawner.Opponents.CountWithin(at, GuardBrain.NearWithin, spawner.Player) == 0;
             }
 
             Combatant player = spawner.Player;
@@ -775,9 +775,9 @@ namespace ChainmailAndLead
                 return true;
             if (now < WithdrawFrom || !routing)
                 return false;
-            var at = routSpot - transform.position;
-            at.y = 0f;
-            return at.sqrMagnitude <= within * within;
+            var toSpot = routSpot - transform.position;
+            toSpot.y = 0f;
+            return toSpot.sqrMagnitude <= within * within;
         }
 
         /// <summary>
@@ -788,17 +788,17 @@ namespace ChainmailAndLead
         {
             var from = transform.position - man;
             from.y = 0f;
-            float now = from.magnitude;
+            float distance = from.magnitude;
             float bearing = Mathf.Atan2(from.x, from.z) * Mathf.Rad2Deg;
-            if (!brain.Encircle(now, bearing, out float angle, out float depth))
+            if (!brain.Encircle(distance, bearing, out float angle, out float depth))
                 return man;
             float rad = angle * Mathf.Deg2Rad;
             var spot = man + new Vector3(Mathf.Sin(rad), 0f, Mathf.Cos(rad)) * depth;
             if (!NavMesh.SamplePosition(spot, out NavMeshHit hit, ringGround, NavMesh.AllAreas))
                 return man;
-            var short_ = hit.position - spot;
-            short_.y = 0f;
-            return short_.sqrMagnitude <= ringSnap * ringSnap ? hit.position : man;
+            var drift = hit.position - spot;
+            drift.y = 0f;
+            return drift.sqrMagnitude <= ringSnap * ringSnap ? hit.position : man;
         }
 
         /// <summary>
@@ -820,8 +820,8 @@ namespace ChainmailAndLead
         /// </summary>
         private void Mill()
         {
-            var choose = UnityEngine.Random.insideUnitCircle * disorder.MillRadius;
-            var ground = post + new Vector3(choose.x, 0f, choose.y);
+            var offset = UnityEngine.Random.insideUnitCircle * disorder.MillRadius;
+            var ground = post + new Vector3(offset.x, 0f, offset.y);
             millSpot = NavMesh.SamplePosition(ground, out NavMeshHit hit, millSearch, NavMesh.AllAreas)
                 ? hit.position
                 : post;
@@ -921,13 +921,13 @@ namespace ChainmailAndLead
         /// <summary>
         /// Stops the body in place while he is held, so it is not resumed walking every frame.
         /// </summary>
-        private void Hold(bool staggered)
+        private void Hold(bool hold)
         {
-            if (staggered == held)
+            if (hold == held)
                 return;
-            held = staggered;
-            agent.speed = staggered ? 0f : speed;
-            if (staggered)
+            held = hold;
+            agent.speed = hold ? 0f : speed;
+            if (hold)
                 agent.velocity = Vector3.zero;
         }
 
@@ -957,11 +957,11 @@ namespace ChainmailAndLead
 
         private void Strike(Combatant target)
         {
-            float cast = demoralized ? (UnityEngine.Random.value < brokenMiss ? 0f : brokenStrike) : 1f;
-            if (cast <= 0f)
+            float strength = demoralized ? (UnityEngine.Random.value < brokenMiss ? 0f : brokenStrike) : 1f;
+            if (strength <= 0f)
                 return;
             bool atPlayer = target == spawner.Player;
-            target.Health.TakeDamage(data.attackDamage * damageFactor * disorder.DamageScale * cast
+            target.Health.TakeDamage(data.attackDamage * damageFactor * disorder.DamageScale * strength
                                      * (atPlayer ? 1f : data.damageVsSoldiers));
             if (atPlayer && data.shoveDistance > 0f)
             {
@@ -1087,18 +1087,18 @@ namespace ChainmailAndLead
         {
             float taken = lastHealth - changed.Current;
             lastHealth = changed.Current;
-            float answered = lastArmour;
+            float armour = lastArmour;
             lastArmour = 1f;
             bool readHeavy = heavyHit;
             heavyHit = false;
             var along = shotAlong;
             shotAlong = Vector3.zero;
-            bool aimedAt = shotHead;
+            bool toHead = shotHead;
             shotHead = false;
             if (taken > 0f && changed.IsDead)
             {
                 KilledAlong = along;
-                KilledInHead = aimedAt;
+                KilledInHead = toHead;
             }
 
             if (taken <= 0f || changed.IsDead || self.TakingSoldierBlow)
@@ -1109,7 +1109,7 @@ namespace ChainmailAndLead
                 voices.Hurt(transform.position, data.voicePitch, ref hurtCryAt);
 
             if (data.moveSpeed <= 0f)
-                guard.Shot(answered >= 1f);
+                guard.Shot(armour >= 1f);
             // A volley thrower stays at his spot rather than going after the man who shot him.
             if (!data.volleyThrower && brain.AnswersShot(holdsPost, self.LeftToPlayer))
                 GoForPlayer();

@@ -139,8 +139,8 @@ namespace ChainmailAndLead
         {
             this.data = data;
             ringAngle = ringRoll * 360f;
-            restlessAfter = data.restlessAfter * (1f + 0.15f * (2f * roll - 1f));
-            attackCooldown = data.attackCooldown * (1f + 0.2f * (2f * swingRoll - 1f));
+            restlessAfter = data.restlessAfter * (1f + restlessSpread * (2f * roll - 1f));
+            attackCooldown = data.attackCooldown * (1f + swingSpread * (2f * swingRoll - 1f));
             Current = State.Advance;
             attackTimer = 0f;
             idle = 0f;
@@ -167,19 +167,17 @@ namespace ChainmailAndLead
             }
 
             // How far round the ring this man has to go to reach his number.
-            const float straight = 25f;
-            const float turn = 70f;
             float step = ((ringAngle - bearing + 540f) % 360f) - 180f;
 
-            if (Math.Abs(step) <= straight)
+            if (Math.Abs(step) <= ringStraight)
             {
                 return false;
             }
 
             // Towards his own number and no further.
-            goalBearing = bearing + Math.Clamp(step, -turn, turn);
+            goalBearing = bearing + Math.Clamp(step, -ringTurn, ringTurn);
 
-            goalRadius = Math.Max(ringCloseIn, distance * 0.93f);
+            goalRadius = Math.Max(ringCloseIn, distance * ringShrink);
             return true;
         }
 
