@@ -42,18 +42,18 @@ namespace ChainmailAndLead
         /// reaches everyone takes none of them, so the village keeps its own fight.
         /// </summary>
         public Combatant Nearest(Vector3 position, float reach, bool usesSlots, bool reachesEveryone,
-            Combatant snubbed, bool villageGait)
+            Combatant snubbed, bool ofVillage)
         {
-            return Find(position, reach, usesSlots, reachesEveryone, snubbed, villageGait);
+            return Find(position, reach, usesSlots, reachesEveryone, snubbed, ofVillage);
         }
 
         /// <summary>
         /// The nearest foe within reach whether or not he has a place free: a man with nobody to
         /// fight joins the crowd about him.
         /// </summary>
-        public Combatant NearestCrowd(Vector3 position, float reach, bool villageGait)
+        public Combatant NearestCrowd(Vector3 position, float reach, bool ofVillage)
         {
-            return Find(position, reach, false, true, null, villageGait);
+            return Find(position, reach, false, true, null, ofVillage);
         }
 
         /// <summary>
@@ -145,7 +145,7 @@ namespace ChainmailAndLead
         }
 
         private Combatant Find(Vector3 position, float reach, bool needsPlace, bool reachesEveryone,
-            Combatant snubbed, bool villageGait)
+            Combatant snubbed, bool ofVillage)
         {
             Combatant best = null;
             float bestSqr = reach * reach;
@@ -153,7 +153,7 @@ namespace ChainmailAndLead
             {
                 if (man == snubbed || !man.IsAlive || (needsPlace && !man.Slots.HasFree))
                     continue;
-                if (villageGait ? !man.Village : reachesEveryone && man.Village)
+                if (ofVillage ? !man.Village : reachesEveryone && man.Village)
                     continue;
 
                 float sqr = (man.Transform.position - position).sqrMagnitude;

@@ -172,22 +172,22 @@ namespace ChainmailAndLead
             bool reachesEveryone = float.IsPositiveInfinity(reach);
 
             // The quarry comes first; otherwise the nearest foe, or failing that the nearest crowd.
-            bool villageGait = self != null && self.Village;
+            bool ofVillage = self != null && self.Village;
             Combatant snubbed = shunned != null && shunned.Life == shunnedLife ? shunned : null;
 
             Combatant chosen = quarry != null
                 ? (quarry.IsAlive ? quarry : null)
                 : opponents.Nearest(position, reach, usesSlots, reachesEveryone, snubbed,
-                    villageGait);
+                    ofVillage);
 
             if (chosen == null && quarry == null && usesSlots && reachesEveryone)
-                chosen = opponents.NearestCrowd(position, reach, villageGait);
+                chosen = opponents.NearestCrowd(position, reach, ofVillage);
 
             // With nobody else about, a shunned foe is taken again once the shun has run long
             // enough.
             if (chosen == null && quarry == null && reachesEveryone && snubbed != null
                 && shunnedFor >= RetryShunnedAfter)
-                chosen = opponents.Nearest(position, reach, usesSlots, true, null, villageGait);
+                chosen = opponents.Nearest(position, reach, usesSlots, true, null, ofVillage);
 
             if (chosen != null)
             {
@@ -205,9 +205,9 @@ namespace ChainmailAndLead
                 // With nothing to fight, a ranked man backs up the nearest comrade who has a fight.
                 if (comrades != null && Backing == null)
                 {
-                    Combatant rear = comrades.NearestToBack(position, reach, self);
-                    if (rear != null)
-                        Back(rear);
+                    Combatant comrade = comrades.NearestToBack(position, reach, self);
+                    if (comrade != null)
+                        Back(comrade);
                 }
             }
         }

@@ -35,7 +35,6 @@ namespace ChainmailAndLead
 
         private void Keep(T instance)
         {
-            Transform t = instance.transform;
             Release(instance);
         }
 

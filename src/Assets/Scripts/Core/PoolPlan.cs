@@ -97,10 +97,9 @@ namespace ChainmailAndLead
                 }
 
                 spawner.Reserve(prefab, reserve);
-                var left = reserve - standing;
                 growths.Add(new Growth
                 {
-                    add = () => spawner.Add(prefab, at), left = left,
+                    add = () => spawner.Add(prefab, at), left = reserve - standing,
                 });
             }
 

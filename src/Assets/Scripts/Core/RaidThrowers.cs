@@ -100,8 +100,7 @@ namespace ChainmailAndLead
         /// <summary>Whether the player stands where an axe would be thrown at them.</summary>
         public bool InRange(Vector3 from)
         {
-            var d = player.position - from;
-            var sqr = d.sqrMagnitude;
+            var sqr = (player.position - from).sqrMagnitude;
             return sqr >= data.minRange * data.minRange
                 && sqr <= data.maxRange * data.maxRange;
         }
@@ -111,7 +110,7 @@ namespace ChainmailAndLead
         {
             return !Physics.Linecast(from,
                 player.position + Vector3.up * data.aimHeight,
-                (int)data.sight, QueryTriggerInteraction.Ignore);
+                data.sight, QueryTriggerInteraction.Ignore);
         }
 
         /// <summary>
@@ -157,10 +156,10 @@ namespace ChainmailAndLead
                 flight,
                 data.leadShare, data.aimError,
                 Next(), Next());
-            var guess = Lob.Velocity(origin, aim, flight, data.gravity);
+            var launch = Lob.Velocity(origin, aim, flight, data.gravity);
 
-            var weapon = pool.Get(origin, Quaternion.LookRotation(guess));
-            weapon.Launch(guess, Damage, pool, data.gravity, onHit);
+            var weapon = pool.Get(origin, Quaternion.LookRotation(launch));
+            weapon.Launch(launch, Damage, pool, data.gravity, onHit);
 
             flying[slot] = weapon;
             origins[slot] = origin;
@@ -216,11 +215,11 @@ namespace ChainmailAndLead
                     continue;
                 }
 
-                var distance = (weapon.transform.position - chest).sqrMagnitude;
+                var sqr = (weapon.transform.position - chest).sqrMagnitude;
 
-                if (distance <= closest[i])
+                if (sqr <= closest[i])
                 {
-                    closest[i] = distance;
+                    closest[i] = sqr;
                     continue;
                 }
 

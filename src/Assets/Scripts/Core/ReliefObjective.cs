@@ -49,7 +49,7 @@ namespace ChainmailAndLead
         public bool Blasting { get; private set; }
         /// <summary>Whether every unit blasted was steady, and whether every one was still unbroken,
         /// when it was blasted.</summary>
-        bool blastedSteady, blastedBroken;
+        bool blastedSteady, blastedUnbroken;
         /// <summary>How long the current marking has been standing, on the field clock.</summary>
         public float MarkedFor { get; private set; }
 
@@ -82,7 +82,7 @@ namespace ChainmailAndLead
             Kills = 0;
             LeaderKilled = false;
             Blasting = false;
-            blastedSteady = blastedBroken = false;
+            blastedSteady = blastedUnbroken = false;
         }
 
         /// <summary>
@@ -105,11 +105,11 @@ namespace ChainmailAndLead
             var first = !Blasting;
             Blasting = true;
             var steady = !unit.Wavering && !unit.Broken && !unit.Routed;
-            var broken = !unit.Broken && !unit.Routed;
+            var unbroken = !unit.Broken && !unit.Routed;
             if (first) blastedSteady = steady;
             else blastedSteady &= steady;
-            if (first) blastedBroken = broken;
-            else blastedBroken &= broken;
+            if (first) blastedUnbroken = unbroken;
+            else blastedUnbroken &= unbroken;
         }
 
         /// <summary>
@@ -167,12 +167,12 @@ namespace ChainmailAndLead
 
             // A blast answers when it found the company steady and it has since
             // wavered or broken, or found it unbroken and it has since broken.
-            bool reliever = Blasting && (
+            bool blastAnswered = Blasting && (
                 (blastedSteady && (presser.Wavering || presser.Broken || presser.Routed))
-                || (blastedBroken && (presser.Broken || presser.Routed)));
+                || (blastedUnbroken && (presser.Broken || presser.Routed)));
             // A presser destroyed with at least one kill of the player's answers too.
-            bool sailing = presser.Strength <= 0 && Kills > 0;
-            if (Kills < data.helpKills && !LeaderKilled && !reliever && !sailing)
+            bool destroyed = presser.Strength <= 0 && Kills > 0;
+            if (Kills < data.helpKills && !LeaderKilled && !blastAnswered && !destroyed)
                 return Step.None;
 
             Current = Phase.Helped;
@@ -196,17 +196,17 @@ namespace ChainmailAndLead
             // over one that is, and within the kind the lowest morale.
             var target = -1;
             var worst = float.PositiveInfinity;
-            var byState = true;
+            var targetBroken = true;
             for (int i = 0; i < englishCount; i++)
             {
                 if (english[i].Strength <= 0) continue;
-                var state = english[i].Broken || english[i].Routed;
-                if (target < 0 || (!state && byState)
-                    || (state == byState && english[i].Morale < worst))
+                var broken = english[i].Broken || english[i].Routed;
+                if (target < 0 || (!broken && targetBroken)
+                    || (broken == targetBroken && english[i].Morale < worst))
                 {
                     target = i;
                     worst = english[i].Morale;
-                    byState = state;
+                    targetBroken = broken;
                 }
             }
             if (target < 0) return false;

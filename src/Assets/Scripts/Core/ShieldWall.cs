@@ -68,29 +68,29 @@ namespace ChainmailAndLead
                         c, true, posts, types, companies, leaders);
                 }
 
-                int group = 0, shot = 0;
+                int group = 0, inGroup = 0;
 
-                for (int rank = 0; rank < total; rank++)
+                for (int place = 0; place < total; place++)
                 {
-                    var file_ = file + rank % across;
+                    var file_ = file + place % across;
                     var lateral_ = Lateral(file_, files, point.spacing);
                     var post = front + lateral * lateral_
-                        - forward * (rank / across * point.spacing);
+                        - forward * (place / across * point.spacing);
 
-                    if (rank == order)
+                    if (place == order)
                     {
                         Put(count++, post, troops.captain, c, true,
                             posts, types, companies, leaders);
                         continue;
                     }
 
-                    while (group < troops.groups.Length && shot >= troops.groups[group].count)
+                    while (group < troops.groups.Length && inGroup >= troops.groups[group].count)
                     {
                         group++;
-                        shot = 0;
+                        inGroup = 0;
                     }
 
-                    shot++;
+                    inGroup++;
                     Put(count++, post, troops.groups[group].enemy, c, false,
                         posts, types, companies, leaders);
                 }
