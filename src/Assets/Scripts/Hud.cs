@@ -132,8 +132,7 @@ namespace ChainmailAndLead
 
         void OnEnable()
         {
-            var document = GetComponent<UIDocument>();
-            VisualElement root = document.rootVisualElement;
+            VisualElement root = GetComponent<UIDocument>().rootVisualElement;
 
             healthLabel = root.Q<Label>("healthLabel");
             ammoLabel = root.Q<Label>("ammoLabel");

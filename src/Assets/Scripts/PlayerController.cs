@@ -128,8 +128,8 @@ namespace ChainmailAndLead
             bool locked = shove.Locked;
             if (locked) move = Vector2.zero;
 
-            var forward = Quaternion.Euler(0f, View, 0f);
-            var moveDirection = forward * new Vector3(move.x, 0f, move.y);
+            var viewRotation = Quaternion.Euler(0f, View, 0f);
+            var moveDirection = viewRotation * new Vector3(move.x, 0f, move.y);
 
             var yaw = FacingYaw(transform.eulerAngles.y, View, moveDirection,
                 weapon.FacesAim, turnSpeed, aimTurnSpeed, Time.deltaTime);

@@ -43,7 +43,7 @@ namespace ChainmailAndLead
     {
       float dx = Math.Max(Math.Max(minX - x, 0f), x - maxX);
       float dz = Math.Max(Math.Max(minZ - z, 0f), z - maxZ);
-      return (float)Math.Sqrt((double)(dx * dx + dz * dz));
+      return (float)Math.Sqrt(dx * dx + dz * dz);
     }
 
     public void Recount(int vikingMen, int englishMen)

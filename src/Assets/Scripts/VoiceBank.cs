@@ -51,7 +51,7 @@ namespace ChainmailAndLead
                 voices[i] = MakeSource("Voice", 1f, 3f, 40f);
             }
 
-            crowd = MakeSource("Crowd", 0.5f, 20f, 150f);
+            crowd = MakeSource("Crowd", crowdBlend, 20f, 150f);
             horn = MakeSource("Horn", hornBlend, 40f, 320f);
         }
 
@@ -166,7 +166,7 @@ namespace ChainmailAndLead
             ResolveListener();
             Vector3 sum = Vector3.zero;
             Vector3 nearest = Vector3.zero;
-            float nearestDistance = float.PositiveInfinity;
+            float nearestSqrDistance = float.PositiveInfinity;
             int counted = 0;
 
             var men = battle.InScene;
@@ -182,11 +182,11 @@ namespace ChainmailAndLead
                 sum += at;
                 counted++;
 
-                float distance = listener != null
+                float sqrDistance = listener != null
                     ? (at - listener.position).sqrMagnitude : 0f;
-                if (distance < nearestDistance)
+                if (sqrDistance < nearestSqrDistance)
                 {
-                    nearestDistance = distance;
+                    nearestSqrDistance = sqrDistance;
                     nearest = at;
                 }
             }

@@ -14,7 +14,7 @@ namespace ChainmailAndLead
             if (count <= 0) return -1;
 
             float reach = within * within;
-            int spare = 0, spareInFront = 0, nearest = -1;
+            int inReach = 0, inReachInFront = 0, nearest = -1;
             float nearestSq = float.MaxValue;
             for (int i = 0; i < count; i++)
             {
@@ -26,13 +26,13 @@ namespace ChainmailAndLead
                     nearest = i;
                 }
                 if (sq > reach) continue;
-                spare++;
-                if (x * facing.x + z * facing.z > 0f) spareInFront++;
+                inReach++;
+                if (x * facing.x + z * facing.z > 0f) inReachInFront++;
             }
-            if (spare == 0) return nearest;
+            if (inReach == 0) return nearest;
 
-            bool inFront = spareInFront > 0;
-            int pool = inFront ? spareInFront : spare;
+            bool inFront = inReachInFront > 0;
+            int pool = inFront ? inReachInFront : inReach;
             int wanted = Mathf.Min(pool - 1, (int)(Mathf.Clamp01(roll) * pool));
 
             for (int i = 0; i < count; i++)

@@ -105,8 +105,7 @@ namespace ChainmailAndLead
                             slot.y = ground.SampleHeight(slot) + terrainY;
                             if (march)
                             {
-                                float run = (ground.SampleHeight(slot + direction * length) + terrainY - slot.y) / length;
-                                rake = run;
+                                rake = (ground.SampleHeight(slot + direction * length) + terrainY - slot.y) / length;
                             }
                         }
 
@@ -136,14 +135,9 @@ namespace ChainmailAndLead
                     }
                 }
             }
-            Vector3 low = bounds.min;
-            Vector3 high = bounds.max;
              // Raise the top of the bounds by the mesh's height, with some
             // room to spare, so the crowd is not culled while on screen.
-            Vector3 lift = Vector3.up;
-            Bounds mesh = data.mesh.bounds;
-
-            bounds.SetMinMax(low, high + lift * (mesh.max.y * 1.2f));
+            bounds.SetMinMax(bounds.min, bounds.max + Vector3.up * (data.mesh.bounds.max.y * 1.2f));
             bounds.Expand(4f);
 
             soldiers = new GraphicsBuffer(GraphicsBuffer.Target.Structured, count, 12 * sizeof(float));

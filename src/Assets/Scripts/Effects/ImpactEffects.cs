@@ -93,7 +93,7 @@ namespace ChainmailAndLead
             bloodStains = new DecalRing("BloodStain", bloodMaterial, bloodStainCount, effects);
 
             // The four voices past voiceCount are kept for ground hits.
-            voices = new AudioSource[voiceCount + 4];
+            voices = new AudioSource[voiceCount + surfaceVoiceCount];
             for (int i = 0; i < voices.Length; i++)
             {
                 GameObject go = new GameObject("Voice");

@@ -60,31 +60,31 @@ namespace ChainmailAndLead
             Vector3 position = muzzle.position;
             Vector3 forward = ejector != null ? (position - ejector.position).normalized : muzzle.forward;
 
-            ParticleSystem.EmitParams burn = new ParticleSystem.EmitParams
+            ParticleSystem.EmitParams emitParams = new ParticleSystem.EmitParams
             {
                 position = position,
                 applyShapeToPosition = false,
             };
 
             // Flash and fireball at the muzzle.
-            flash.Emit(burn, 1);
-            fireball.Emit(burn, 1);
+            flash.Emit(emitParams, 1);
+            fireball.Emit(emitParams, 1);
 
             // The bright forward cone races out along the shot, then the
             // smoke drifts forward and up.
-            burn.velocity = forward * coneSpeed;
-            flashCone.Emit(burn, 2);
-            burn.velocity = forward * 0.6f + Vector3.up * 0.2f;
-            smoke.Emit(burn, 2);
+            emitParams.velocity = forward * coneSpeed;
+            flashCone.Emit(emitParams, 2);
+            emitParams.velocity = forward * 0.6f + Vector3.up * 0.2f;
+            smoke.Emit(emitParams, 2);
 
             // The shell kicks out to the right of the shot.
             if (ejector != null)
             {
                 Vector3 side = Vector3.Cross(Vector3.up, forward).normalized;
-                burn.position = ejector.position;
-                burn.velocity = (side + Vector3.up * 0.7f +
-                                 Random.insideUnitSphere * 0.25f) * shellSpeed;
-                shells.Emit(burn, 1);
+                emitParams.position = ejector.position;
+                emitParams.velocity = (side + Vector3.up * 0.7f +
+                                       Random.insideUnitSphere * 0.25f) * shellSpeed;
+                shells.Emit(emitParams, 1);
             }
 
             // A short light at the muzzle.

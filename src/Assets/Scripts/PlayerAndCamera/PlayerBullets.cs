@@ -162,10 +162,10 @@ namespace ChainmailAndLead
                 step = beyond;
             }
 
-            int hit = Ballistics.CastSegment(from, to, hits, hitMask);
+            int hitCount = Ballistics.CastSegment(from, to, hits, hitMask);
             Vector3 direction = (to - from).normalized;
 
-            for (int index = 0; index < hit; index++)
+            for (int index = 0; index < hitCount; index++)
             {
                 RaycastHit entry = hits[index];
 
@@ -216,14 +216,14 @@ namespace ChainmailAndLead
 
                 if (health != null)
                 {
-                    bool headshot = IsHeadshot(hits, index, hit, health, bullet.shielded);
+                    bool headshot = IsHeadshot(hits, index, hitCount, health, bullet.shielded);
                     bool wasAlive = !health.IsDead;
-                    float armour = health.TryGetComponent(out Enemy armoured)
-                        ? armoured.ArmourFactor(direction, bullet.originY)
+                    float armour = health.TryGetComponent(out Enemy enemy)
+                        ? enemy.ArmourFactor(direction, bullet.originY)
                         : 1f;
                     float body = bullet.damage * armour;
                     float damage = headshot
-                        ? HeadshotDamage(body, armoured != null ? armoured.Data.headshotMultiplier : 0f, health.Current, bullet.pellet)
+                        ? HeadshotDamage(body, enemy != null ? enemy.Data.headshotMultiplier : 0f, health.Current, bullet.pellet)
                         : body;
 
                     if (headshot && wasAlive && !health.Invulnerable && damage >= health.Current)
@@ -231,18 +231,18 @@ namespace ChainmailAndLead
                         HeadshotKills++;
                     }
 
-                    if (armoured != null)
+                    if (enemy != null)
                     {
-                        armoured.HeavyHit = headshot || bullet.staggersLeaders;
-                        armoured.ShotAlong(direction, headshot);
+                        enemy.HeavyHit = headshot || bullet.staggersLeaders;
+                        enemy.ShotAlong(direction, headshot);
                     }
 
                     health.TakeDamage(damage);
 
                     // An Enemy is what makes a hit interesting, so the extras only count there.
-                    if (armoured != null && bullet.knock != null)
+                    if (enemy != null && bullet.knock != null)
                     {
-                        Knock(armoured, in bullet, direction, wasAlive, bullet.travelled + entry.distance);
+                        Knock(enemy, in bullet, direction, wasAlive, bullet.travelled + entry.distance);
                     }
 
                     bullet.lastHealth = health;
@@ -252,14 +252,14 @@ namespace ChainmailAndLead
                     if (deflected)
                     {
                         effects.HitArmour(entry.point, entry.normal);
-                        ArmourHit?.Invoke(armoured);
+                        ArmourHit?.Invoke(enemy);
                     }
                     else
                     {
                         effects.HitBody(entry.point, direction);
                     }
 
-                    Confirmed |= Confirm(wasAlive && health.IsDead, headshot, armoured != null && armoured.Data.headshotMultiplier > 0f, deflected);
+                    Confirmed |= Confirm(wasAlive && health.IsDead, headshot, enemy != null && enemy.Data.headshotMultiplier > 0f, deflected);
 
                     if (armour < 1f)
                     {

@@ -215,12 +215,12 @@ namespace ChainmailAndLead
             Quaternion sight = Quaternion.Euler(pitch + crowdPitch * crowd, yaw, 0f);
 
             // Room on this shoulder, and on the other one when this is tight or already swapped.
-            float squeeze = Collision(pivot, orbit * new Vector3(basis.x, basis.y, 0f) + rise);
-            float cleared = shoulderRule.Left || squeeze <= shoulderSwapBelow
+            float rightFree = Collision(pivot, orbit * new Vector3(basis.x, basis.y, 0f) + rise);
+            float leftFree = shoulderRule.Left || rightFree <= shoulderSwapBelow
                 ? Collision(pivot, orbit * new Vector3(-basis.x, basis.y, 0f) + rise)
                 : 0f;
 
-            shoulderRule.Update(squeeze, cleared, aimBlend > 0.5f, Time.deltaTime);
+            shoulderRule.Update(rightFree, leftFree, aimBlend > 0.5f, Time.deltaTime);
 
             side = Mathf.SmoothDamp(side, shoulderRule.Left ? -1f : 1f,
                 ref sideVelocity, shoulderSwapTime, float.PositiveInfinity, Time.deltaTime);

@@ -26,8 +26,8 @@ namespace ChainmailAndLead
         {
             //Nothing to teach while the weapon still has a way through: a weapon that damages the shield,
             //or one that goes past it, is working as intended.
-            bool knowsTheWayThrough = gun.penetration > 0 && gun.damageThroughShield > 0f;
-            if (shieldTold || outcome != PlayerBullets.ShieldOutcome.Blocked || gun.shieldDamage > 0f || knowsTheWayThrough)
+            bool goesThrough = gun.penetration > 0 && gun.damageThroughShield > 0f;
+            if (shieldTold || outcome != PlayerBullets.ShieldOutcome.Blocked || gun.shieldDamage > 0f || goesThrough)
             {
                 return null;
             }

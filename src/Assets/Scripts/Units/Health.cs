@@ -68,10 +68,10 @@ namespace ChainmailAndLead
 
         // His most and what he has left, both by this share, and nothing raised: the caller keeps
         // its own count in step (Enemy.Demoralize).
-        public void Rescale(float health)
+        public void Rescale(float share)
         {
-            max *= health;
-            current *= health;
+            max *= share;
+            current *= share;
         }
     }
 }

@@ -103,7 +103,7 @@ namespace ChainmailAndLead
             DeathPose pose = enemy != null
                 ? DeathPoses.Pick(transform.forward, enemy.KilledAlong, enemy.KilledInHead)
                 : DeathPose.Random;
-            int state = DeathPoses.ByName(pose)
+            int state = DeathPoses.HasOwnState(pose)
                 ? DeathPoses.Hash(pose)
                 : Animator.StringToHash(DeathPoses.RandomStates[Random.Range(0, DeathPoses.RandomStates.Length)]);
             animator.CrossFadeInFixedTime(state, deathBlend, 0);

@@ -224,10 +224,10 @@ namespace ChainmailAndLead
 
             englishFront = front;
             englishSize = size;
-            float metres = size / worldSize;
+            float pixelsPerMetre = size / worldSize;
             float depth = battle.Data.englishDepth;
-            float width = 2f * battle.EnglishHalfWidth * metres;
-            float height = Mathf.Max(thinnest, depth * metres);
+            float width = 2f * battle.EnglishHalfWidth * pixelsPerMetre;
+            float height = Mathf.Max(thinnest, depth * pixelsPerMetre);
             Vector2 centre = ToMap(front + battle.EnglishBack * (0.5f * depth), worldCenter, worldSize) * size;
             englishMarker.style.width = width;
             englishMarker.style.height = height;
