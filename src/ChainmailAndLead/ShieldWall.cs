@@ -3,9 +3,9 @@ using UnityEngine;
 namespace ChainmailAndLead
 {
   /// <summary>
-  /// Sides: the archer picks which shoulder of the formation carries him out of
-  /// itself when it is short on room, with hysteresis and a hold time so he
-  /// does not change his mind at the edge of a threshold.
+  /// Sides: the camera picks which of the player's shoulders it looks over
+  /// when it is short on room, with hysteresis and a hold time so it
+  /// does not change its mind at the edge of a threshold.
   ///
   /// Assault: a fixed number of men sent at one target, the rest still in the
   /// company; a man who has not arrived in time can be called back.

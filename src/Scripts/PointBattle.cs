@@ -245,7 +245,7 @@ namespace ChainmailAndLead
 
         public int VikingUnitCount => vikingUnits.Length;
         public BattleUnit VikingUnit(int company) => vikingUnits[company];
-        public EnglishUnits EnglishUnitsOf => englishUnits;
+        public EnglishUnits EnglishUnits => englishUnits;
 
         public int CountOrder(UnitOrder order)
         {
@@ -559,7 +559,7 @@ namespace ChainmailAndLead
             director.PlayerSide.Reserve(english.Capacity + villageEnglishCap + 1);
 
             allyPool = new ObjectPool<Ally>(data.ally.prefab, transform, 0);
-            englishCorpses = new CorpseYard<Ally>(40, 32, KindOfEnglish, IsSinking, Sink, TakeAway);
+            englishCorpses = new CorpseYard<Ally>(EnemySpawner.MostCorpses, EnemySpawner.LyingCorpses, KindOfEnglish, IsSinking, Sink, TakeAway);
             englishSpawner = new EnglishSpawner(this, data, line, leaders, englishUnits, allyPool, english, view, player, hiddenDepth, viewAngle);
             pools = new PoolPlan(data, spawner, allyPool);
 
@@ -836,7 +836,7 @@ namespace ChainmailAndLead
                 off.y = 0f;
                 return off.sqrMagnitude >= 100f;
             }
-            for (int attempt = 0; attempt < 3; attempt++)
+            for (int attempt = 0; attempt < SpawnSight.Elsewheres; attempt++)
             {
                 if (NavMesh.SamplePosition(SpawnSight.Elsewhere(at, eyeForward, attempt, elsewhereDistance + Random.value * elsewhereSpread), out NavMeshHit hit, elsewhereSearch, NavMesh.AllAreas)
                     && hit.position.y >= data.waterLevel
@@ -989,16 +989,16 @@ namespace ChainmailAndLead
 
         void HandlePlayerHealth(Health health)
         {
-            float now = health.Current;
-            if (now < lastPlayerHp)
+            float hp = health.Current;
+            if (hp < lastPlayerHp)
             {
-                PlayerDamage += lastPlayerHp - now;
+                PlayerDamage += lastPlayerHp - hp;
                 if (hillThrowers != null && hillThrowers.HitFrame == Time.frameCount)
-                    PlayerDamageByAxes += lastPlayerHp - now;
+                    PlayerDamageByAxes += lastPlayerHp - hp;
                 else
                     lastPlayerHurt = Time.time;
             }
-            lastPlayerHp = now;
+            lastPlayerHp = hp;
         }
 
         void HandlePlayerStruck(Vector3 from)
@@ -1955,7 +1955,7 @@ namespace ChainmailAndLead
             {
                 unseenWarned = true;
                 if (Debug.isDebugBuild)
-                    Debug.LogWarning(string.Format("PointBattle: {0} of {1} still waiting to come up unseen after {2} s; they now come up out of view, {3} m or more from the player.", pendingCount, PointName, unseenWait, 10f), this);
+                    Debug.LogWarning(string.Format("PointBattle: {0} of {1} still waiting to come up unseen after {2} s; they now come up out of view, {3} m or more from the player.", pendingCount, PointName, unseenWait, SpawnSight.UnseenNearest), this);
             }
 
             int spawned = 0;

@@ -78,12 +78,12 @@ namespace ChainmailAndLead.Tests
             // The player near the wall: the clash starts as soon as the English are formed.
             Assert.True(StepUntil(game, () => battle.Clashing, 3f));
             BattleUnit left = battle.VikingUnit(0), right = battle.VikingUnit(1);
-            BattleUnit english = battle.EnglishUnitsOf[0], beside = battle.EnglishUnitsOf[1];
+            BattleUnit english = battle.EnglishUnits[0], beside = battle.EnglishUnits[1];
 
             // An Englishman down: the Vikings, winning, go forward on their own. Then four of them
             // fall to the English: the general bids the advancing units hold.
             foreach (Ally man in battle.EnglishInScene)
-                if (man != battle.EnglishUnitsOf.Leader(0) && battle.EnglishUnitsOf.UnitOf(man.SlotLateral) == 0) { man.GetComponent<Health>().TakeDamage(1e6f); break; }
+                if (man != battle.EnglishUnits.Leader(0) && battle.EnglishUnits.UnitOf(man.SlotLateral) == 0) { man.GetComponent<Health>().TakeDamage(1e6f); break; }
             Assert.True(StepUntil(game, () => left.Order == UnitOrder.Advance, 2f));
             for (int i = 0, felled = 0; felled < 4; i++)
                 if (battle.InScene[i] != battle.Leader(battle.CompanyOf(i)) && battle.CompanyOf(i) == felled % 2) { battle.InScene[i].Unit.TakeSoldierBlow(1e6f); felled++; i = -1; }
@@ -110,17 +110,17 @@ namespace ChainmailAndLead.Tests
 
             // The English unit rallies after a while; its banner follows its leader.
             Assert.True(StepUntil(game, () => battle.RalliesTotal > 0 && !english.Routed, 3f));
-            Ally leader = battle.EnglishUnitsOf.Leader(1);
+            Ally leader = battle.EnglishUnits.Leader(1);
             GameObject flag = battle.EnglishBanner(1);
             Assert.True(flag.activeSelf);
             Assert.True(Vector3.Distance(flag.transform.position, leader.transform.position) < 2f);
 
             // Low in heart, short of a rout: the unit wavers, its men shaken, and rallies, whatever it was bidden.
-            BattleUnit third = battle.EnglishUnitsOf[2];
+            BattleUnit third = battle.EnglishUnits[2];
             third.Morale = 0.4f;
             Assert.True(StepUntil(game, () => third.Wavering, 1.5f));
             Assert.True(!third.Routed && third.Order == UnitOrder.Rally);
-            Assert.Contains(battle.EnglishInScene, man => battle.EnglishUnitsOf.UnitOf(man.SlotLateral) == 2 && man.InDisorder);
+            Assert.Contains(battle.EnglishInScene, man => battle.EnglishUnits.UnitOf(man.SlotLateral) == 2 && man.InDisorder);
         }
 
         static Transform BannerOf(string name)
@@ -158,7 +158,7 @@ namespace ChainmailAndLead.Tests
             int shouts = 0;
             battle.FlankShouted += at => shouts++;
             Assert.True(StepUntil(game, () => battle.Clashing, 3f));
-            BattleUnit first = battle.EnglishUnitsOf[0], last = battle.EnglishUnitsOf[battle.EnglishUnitsOf.Count - 1];
+            BattleUnit first = battle.EnglishUnits[0], last = battle.EnglishUnits[battle.EnglishUnits.Count - 1];
             last.Morale = 0.3f;
             // The weaker end: the fewer men, times their heart.
             BattleUnit weak = first.Strength * first.Morale <= last.Strength * last.Morale ? first : last;
@@ -167,7 +167,7 @@ namespace ChainmailAndLead.Tests
             Assert.False(battle.FlankOnPlayer);
             float side = 0f;
             foreach (Ally man in battle.EnglishInScene)
-                if (battle.EnglishUnitsOf[battle.EnglishUnitsOf.UnitOf(man.SlotLateral)] == weak) side += man.transform.position.x - battle.PointAt(0).x;
+                if (battle.EnglishUnits[battle.EnglishUnits.UnitOf(man.SlotLateral)] == weak) side += man.transform.position.x - battle.PointAt(0).x;
             Assert.Equal(Math.Sign(side), Math.Sign(battle.FlankWaypoint.x - battle.PointAt(0).x));
 
             Assert.True(StepUntil(game, () => battle.FlankLeftAt > 0f, 4f));
@@ -288,7 +288,7 @@ namespace ChainmailAndLead.Tests
             Assert.True(StepUntil(game, () => battle.ReliefActive, 3f));
             Assert.Contains("HUD/reliefLabel", game.Screen());
             int target = battle.ReliefTarget, presser = battle.ReliefPresser;
-            float offset = battle.EnglishUnitsOf[target].Offset;
+            float offset = battle.EnglishUnits[target].Offset;
 
             // The player kills the pressing company's men: the English are relieved and surge on.
             for (int killed = 0; killed < 3; killed++)
@@ -298,7 +298,7 @@ namespace ChainmailAndLead.Tests
             Assert.Equal(ReliefObjective.Phase.Helped, battle.ReliefPhase);
             Assert.Contains("HUD/newsLabel: ENGLISH RELIEVED", game.Screen());
             Assert.DoesNotContain("HUD/reliefLabel", game.Screen());
-            Assert.True(battle.EnglishUnitsOf[target].Offset > offset);
+            Assert.True(battle.EnglishUnits[target].Offset > offset);
 
             // Marked again and left alone: the relief is missed.
             Assert.True(StepUntil(game, () => battle.ReliefActive, 2f));

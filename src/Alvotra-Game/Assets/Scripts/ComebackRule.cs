@@ -88,12 +88,12 @@ namespace ChainmailAndLead
         /// </summary>
         public Vector3 SpotBehind(Vector3 man, bool hasFoe, Vector3 foe, Vector3 fell, int attempt)
         {
-            var toFoe = man - (hasFoe ? foe : fell);
-            toFoe.y = 0f;
-            toFoe = toFoe.sqrMagnitude > 0.0001f ? toFoe.normalized : Vector3.back;
+            var awayFromFoe = man - (hasFoe ? foe : fell);
+            awayFromFoe.y = 0f;
+            awayFromFoe = awayFromFoe.sqrMagnitude > 0.0001f ? awayFromFoe.normalized : Vector3.back;
 
             var t = attempt == 0 ? 0.5f : attempt == 1 ? 0f : 1f;
-            return man + toFoe * Mathf.Lerp(data.behindMin, data.behindMax, t);
+            return man + awayFromFoe * Mathf.Lerp(data.behindMin, data.behindMax, t);
         }
 
         /// <summary>

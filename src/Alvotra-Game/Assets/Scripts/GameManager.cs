@@ -177,8 +177,7 @@ namespace ChainmailAndLead
 
         private void Restart()
         {
-            var scene = SceneManager.GetActiveScene();
-            SceneManager.LoadScene(scene.buildIndex);
+            SceneManager.LoadScene(SceneManager.GetActiveScene().buildIndex);
         }
 
         private void HandlePlayerHealthChanged(Health health)

@@ -132,8 +132,7 @@ namespace ChainmailAndLead
         {
             if (!open) return;
 
-            var step = squad.Tick(dt, squad.Current == ThrowerSquad.Phase.March ? ArrivedShare() : 0f);
-            switch (step)
+            switch (squad.Tick(dt, squad.Current == ThrowerSquad.Phase.March ? ArrivedShare() : 0f))
             {
                 case ThrowerSquad.Step.Pick:
                     if (squad.Aim(PickTarget()) == ThrowerSquad.Step.Warn) Warn();
@@ -187,15 +186,15 @@ namespace ChainmailAndLead
                 }
             }
 
-            float worst = float.NegativeInfinity;
+            float deepest = float.NegativeInfinity;
             for (int i = 0; i < english.Count; i++)
             {
                 var pos = english[i].transform.position;
                 if (!InReach(pos)) continue;
 
                 float depth = line.DepthAt(pos);
-                if (depth <= worst) continue;
-                worst = depth;
+                if (depth <= deepest) continue;
+                deepest = depth;
                 rear = english[i];
             }
 

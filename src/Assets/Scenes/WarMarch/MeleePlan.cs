@@ -11,8 +11,7 @@ namespace ChainmailAndLead
         /// </summary>
         public static float Across(int k, int count, float halfWidth)
         {
-            float fit = 2f * halfWidth * Reach;
-            return -halfWidth * Reach + (k + 0.5f) / count * fit;
+            return -halfWidth * Reach + (k + 0.5f) / count * (2f * halfWidth * Reach);
         }
 
         /// <summary>The man's depth: alternately ahead of and behind the middle, every other pair closer in.</summary>

@@ -4,7 +4,7 @@ using UnityEngine.AI;
 namespace ChainmailAndLead
 {
 	// One man standing with the player. He walks to his place in the block,
-	// runs at the Norman nearest him when one is close enough, fights until
+	// runs at the Viking nearest him when one is close enough, fights until
 	// that one falls, and so finds the next on his own - the way a man does,
 	// by what is nearest, not by numbers.
 	[RequireComponent(typeof(NavMeshAgent), typeof(Health))]
@@ -108,7 +108,7 @@ namespace ChainmailAndLead
 			brain = new AllyBrain();
 			disorder = new DisorderState();
 			corpse = new CorpseClock();
-			self = new Combatant(transform, health, new AttackSlots(1));
+			self = new Combatant(transform, health, new AttackSlots(Combatant.SoldierAttackers));
 			targeting = new Targeting(self);
 			colliders = GetComponentsInChildren<Collider>();
 			health.Died += HandleDied;
@@ -282,15 +282,15 @@ namespace ChainmailAndLead
 				? target.Transform.position - transform.position
 				: Vector3.zero;
 			float distance = toTarget.magnitude;
-			bool standing = targeting.UpdateSlot(target != null && distance <= data.attackRange);
+			bool holdsSlot = targeting.UpdateSlot(target != null && distance <= data.attackRange);
 
 			// Whether he is standing still: determined before this frame
 			// moves him.
-			bool standsStill = agent.velocity.sqrMagnitude < 1f;
-			bool strike = brain.Tick(target != null, distance, Time.deltaTime, standing, standsStill);
+			bool standsStill = agent.velocity.sqrMagnitude < standingSpeed * standingSpeed;
+			bool strike = brain.Tick(target != null, distance, Time.deltaTime, holdsSlot, standsStill);
 			// The swing is announced once, swingLead before the blow lands,
 			// read off the brain's own timer (AllyBrain.TimeToStrike).
-			if (!strike && standing && brain.Current == AllyBrain.State.Attack)
+			if (!strike && holdsSlot && brain.Current == AllyBrain.State.Attack)
 			{
 				if (!swingStarted && brain.TimeToStrike <= swingLead)
 				{

@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace ChainmailAndLead
 {
-	// One man's worth of melee identity: the Norman who can be struck (Enemy)
+	// One man's worth of melee identity: the Viking who can be struck (Enemy)
 	// and the Saxon who strikes back (Ally). Whether he is still here is
 	// answered once, here.
 	public class Combatant

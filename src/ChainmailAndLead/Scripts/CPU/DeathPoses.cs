@@ -101,7 +101,7 @@ namespace ChainmailAndLead
 		}
 
 		// Whether the pose has a state of its own to play.
-		public static bool ByName(DeathPose pose) => Hash(pose) != 0;
+		public static bool HasOwnState(DeathPose pose) => Hash(pose) != 0;
 
 		public static string StateOf(DeathPose pose)
 		{

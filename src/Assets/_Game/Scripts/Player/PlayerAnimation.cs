@@ -221,9 +221,9 @@ namespace ChainmailAndLead
             float moveX = local.x, moveZ = local.z;
             if (speed > snapSpeed)
             {
-                float angleX = Mathf.Atan2(local.x, local.z) * Mathf.Rad2Deg;
-                clipAngle = ClipAngle(angleX, clipAngle);
-                legDegrees = angleX - clipAngle;
+                float moveAngle = Mathf.Atan2(local.x, local.z) * Mathf.Rad2Deg;
+                clipAngle = ClipAngle(moveAngle, clipAngle);
+                legDegrees = moveAngle - clipAngle;
                 // Decomposed off the clip's own angle rather than the movement's, so the two strafe curves
                 // keep summing to the speed.
                 moveX = Mathf.Sin(clipAngle * Mathf.Deg2Rad) * speed;
@@ -339,9 +339,9 @@ namespace ChainmailAndLead
             // The sight's pitch, capped per swing - see spinePitchLimit - and split over the spine by pitchShares.
             float sight = -Mathf.Asin(Mathf.Clamp(forward.y, -1f, 1f)) * Mathf.Rad2Deg;
             float pitch = Mathf.Clamp(sight, -spinePitchLimit, spinePitchLimit);
-            Quaternion pitchRotation = Quaternion.Slerp(Quaternion.identity, tilt, spineShare);
+            Quaternion tiltPerBone = Quaternion.Slerp(Quaternion.identity, tilt, spineShare);
             for (int i = 0; i < spineBones.Length; i++) spineBones[i].rotation =
-                Quaternion.AngleAxis(pitch * faceTo * pitchShares[i], transform.right) * pitchRotation * spineBones[i].rotation;
+                Quaternion.AngleAxis(pitch * faceTo * pitchShares[i], transform.right) * tiltPerBone * spineBones[i].rotation;
 
             // The recoil rocks the chest back and turns the right shoulder.
             float kick = Mathf.Min(recoil.Value.x, recoilLimit) * weight;
@@ -360,10 +360,10 @@ namespace ChainmailAndLead
             float sightAngle = Vector3.Angle(lookDirection, forward);
             if (sightAngle > 0.1f && gunAim > 0)
             {
-                Vector3 axis2 = Vector3.Cross(lookDirection, forward);
+                Vector3 bowAxis = Vector3.Cross(lookDirection, forward);
                 float bow = Mathf.Min(sightAngle, lookLimit) * lookWeight * gunAim * (1f - UpperBodyIn(hitState));
-                neck.rotation = Quaternion.AngleAxis(bow * neckShare, axis2) * neck.rotation;
-                head.rotation = Quaternion.AngleAxis(bow * (1f - neckShare), axis2) * head.rotation;
+                neck.rotation = Quaternion.AngleAxis(bow * neckShare, bowAxis) * neck.rotation;
+                head.rotation = Quaternion.AngleAxis(bow * (1f - neckShare), bowAxis) * head.rotation;
             }
 
             // The pitch the spine cap left over is taken by the right arm.
@@ -408,8 +408,7 @@ namespace ChainmailAndLead
 
             // A pump gun works its slide after a shot: the hand holds the grip and rides back along it.
             bool pumping = weapon.Current.pumpStroke > 0 && !weapon.IsReloading;
-            float sinceShot = weapon.SinceShot;
-            float pumped = pumping ? PumpBack(weapon.Current, sinceShot) : -1f;
+            float pumped = pumping ? PumpBack(weapon.Current, weapon.SinceShot) : -1f;
             if (pumping) magazineMix = 0f;
 
             if (pumped >= 0) leftMix = poseNeutral;
